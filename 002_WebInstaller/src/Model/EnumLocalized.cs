@@ -46,7 +46,8 @@ namespace WebInstaller.Model
         [LocalizedDescription("INSTALLED", typeof(LocalizationResources.Resource))]
         FINISHED,
         [LocalizedDescription("FAILED", typeof(LocalizationResources.Resource))]
-        FAILED
+        FAILED,
+        NONE
     };
 
     /// <summary>

@@ -18,7 +18,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using WebInstaller.Helpers;
 using WebInstaller.Model;
 using WebInstaller.Properties;
 using Downloader;

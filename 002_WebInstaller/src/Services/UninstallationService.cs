@@ -509,7 +509,7 @@ namespace WebInstaller.Services
                     key.DeleteSubKeyTree("RegValues");
                 }
 
-                var result = (_installationService.GetFontsStatus() == InstallationStatus.UNINSTALLED) ?
+                var result = (_installationService.GetFontsStatus() == InstallationStatus.NOTINSTALLED) ?
                     UninstallationStatus.UNINSTALLED : UninstallationStatus.FAILED;
                 
                 Log.Information("Finished uninstalling component {ComponentName}", component.Name);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading;
 
-using Microsoft.Practices.ServiceLocation;
 
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;

@@ -222,6 +222,7 @@ namespace WebInstaller.ViewModel
                 string lastSelectedLanguage = SelectedLanguage;
 
                 WebInstaller.Properties.Settings.Default.PackageLocation = PackageLocation;
+                WebInstaller.Properties.Settings.Default.Language = SelectedLanguage;
 
                 // Settings are saved before the culture change, so the package folder is stored
                 // even if changing the language throws.

@@ -26,7 +26,6 @@ using WebInstaller.Services;
 using WebInstaller.Messages;
 using WebInstaller.Model;
 using WebInstaller.Properties;
-using System.Windows.Controls;
 
 namespace WebInstaller.ViewModel
 {

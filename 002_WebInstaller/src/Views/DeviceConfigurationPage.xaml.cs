@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace WebInstaller.Views
+{
+    public partial class DeviceConfigurationPage : UserControl
+    {
+        public DeviceConfigurationPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

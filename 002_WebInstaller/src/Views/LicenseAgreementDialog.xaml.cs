@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace WebInstaller.Views
+{
+    public partial class LicenseAgreementDialog : UserControl
+    {
+        public LicenseAgreementDialog()
+        {
+            InitializeComponent();
+        }
+    }
+}
