@@ -253,7 +253,20 @@ namespace Lextm.SharpSnmpLib.Messaging
             byte[] bytes = request.ToBytes();
             socket.SendTo(bytes, receiver);
             var buffer = new byte[65536];
-            int count = await Task<int>.Factory.FromAsync(socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, null, null), socket.EndReceive).ConfigureAwait(false);
+            // Completed from the receive's callback, so no thread waits while no answer comes.
+            var received = new TaskCompletionSource<int>();
+            socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, result =>
+            {
+                try
+                {
+                    received.TrySetResult(socket.EndReceive(result));
+                }
+                catch (Exception e)
+                {
+                    received.TrySetException(e);
+                }
+            }, null);
+            int count = await received.Task.ConfigureAwait(false);
             return MessageParts.Parse(buffer.Take(count).ToArray(), ((IHasParts)request).Parts.Privacy);
         }
     }
