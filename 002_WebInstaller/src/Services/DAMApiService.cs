@@ -41,16 +41,19 @@ namespace WebInstaller.Services
 			_messagingService = messagingService;
 		}
 
+		/// <summary>
+		/// The catalogue server, from the DAMUrl application setting.
+		/// </summary>
 		public string DAMUrl
 		{
-			get { return "https://dam.vendor.example"; }
+			get { return Properties.Settings.Default.DAMUrl; }
 		}
 
 		public string BaseUrl
 		{
 			get
 			{
-				return "https://dam.vendor.example/content/dam/gdam_api/web_installer";
+				return DAMUrl + "/content/dam/gdam_api/web_installer";
 			}
 		}
 
