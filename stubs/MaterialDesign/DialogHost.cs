@@ -30,7 +30,15 @@ namespace MaterialDesignThemes.Wpf
         public DialogHost()
         {
             this.CommandBindings.Add(new CommandBinding(CloseDialogCommand, (sender, e) => this.Close(e.Parameter)));
-            this.Loaded += (sender, e) => LoadedHosts.Add(this);
+            // Known from the start, so a window may show a dialog in its own Loaded handler.
+            LoadedHosts.Add(this);
+            this.Loaded += (sender, e) =>
+            {
+                if (!LoadedHosts.Contains(this))
+                {
+                    LoadedHosts.Add(this);
+                }
+            };
             this.Unloaded += (sender, e) => LoadedHosts.Remove(this);
         }
 

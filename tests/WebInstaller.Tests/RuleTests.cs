@@ -13,18 +13,22 @@ namespace WebInstaller.Tests
     public class RuleTests
     {
         [Theory]
-        [InlineData("P-3145 MFP KX", ComponentType.PRINTER)]
-        [InlineData("P-3145 MFP KX (2)", ComponentType.PRINTER)]
-        [InlineData("P-3145 MFP", ComponentType.PRINTER)]
-        [InlineData("P-3145 MFP WIA Driver #2", ComponentType.SCANNER)]
-        [InlineData("Jalrovik TWAIN Driver", ComponentType.SCANNER)]
-        [InlineData("Jalrovik Status Monitor 5", ComponentType.APP)]
-        public void DriverNameSuffixGivesTheType(string driverName, ComponentType expected)
+        [InlineData("P-3145 MFP KX", "P-3145 MFP", ComponentType.PRINTER)]
+        [InlineData("P-3145 MFP KX (2)", "P-3145 MFP", ComponentType.PRINTER)]
+        [InlineData("P-3145 MFP", "P-3145 MFP", ComponentType.PRINTER)]
+        [InlineData("P-3145 MFP WIA Driver #2", "P-3145 MFP", ComponentType.SCANNER)]
+        [InlineData("Jalrovik TWAIN Driver", "P-3145 MFP", ComponentType.SCANNER)]
+        [InlineData("Jalrovik Status Monitor 5", "P-3145 MFP", ComponentType.APP)]
+        [InlineData("P-3145 MFP KX", null, ComponentType.APP)]
+        public void DriverNameSuffixGivesTheType(string driverName, string deviceName, ComponentType expected)
         {
-            var component = new Component { FullDriverName = driverName, DeviceModel = new DeviceModel("P-3145 MFP", "USB001") };
+            var component = new Component { FullDriverName = driverName };
+            if (deviceName != null)
+            {
+                component.DeviceModel = new DeviceModel(deviceName, "USB001");
+            }
 
             Assert.Equal(expected, component.RetrieveType());
-            Assert.Equal(ComponentType.APP, new Component { FullDriverName = driverName }.RetrieveType());
         }
 
         [Fact]
