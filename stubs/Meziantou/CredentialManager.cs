@@ -18,30 +18,20 @@ namespace Meziantou.Framework.Win32
     public enum CredentialSaveOption
     {
         Unselected,
-        Selected,
-        Hidden
+        Selected
     }
 
     public class Credential
     {
         public Credential(CredentialType credentialType, string applicationName, string userName, string password, string comment)
         {
-            this.CredentialType = credentialType;
-            this.ApplicationName = applicationName;
             this.UserName = userName;
             this.Password = password;
-            this.Comment = comment;
         }
-
-        public CredentialType CredentialType { get; }
-
-        public string ApplicationName { get; }
 
         public string UserName { get; }
 
         public string Password { get; }
-
-        public string Comment { get; }
     }
 
     public class CredentialResult

@@ -10,7 +10,6 @@ namespace Lextm.SharpSnmpLib
     public enum VersionCode
     {
         V1 = 0,
-        V2 = 1,
         V3 = 3
     }
 
