@@ -44,10 +44,10 @@ namespace WebInstaller.Tests
             Assert.Equal(new[] { "P-3045", "P-3145 MFP" }, devices.Select(d => d.Name));
             Assert.All(devices, d => Assert.Equal("P3000_Series", d.Series.Name));
             Assert.Equal(DeviceType.FOURINONE, devices[1].Type);
-            Assert.Equal(new[] { "KX Driver", "TWAIN Driver", "Status Monitor" }, components.Select(c => c.Name));
+            Assert.Equal(new[] { "KX DRIVER", "Jalrovik TWAIN Driver", "JALROVIK Client Tool", "Status Monitor 5", "Wi-Fi Setup Tool" }, components.Select(c => c.Name));
             Assert.Equal("USB001", components[0].ConnectionMap["USB"]);
             Assert.Equal(server.Url + "/content/dam/gdam_api/web_installer/components/P3000_Series/KX_Driver.zip", components[0].PackageUrl);
-            Assert.True(components[2].HasDataCollection);
+            Assert.True(components[3].HasDataCollection);
             Assert.Equal(new[] { "Maintenance Menu", "Wifi Setup Tool" }, utilities.Select(u => u.Name));
         }
 

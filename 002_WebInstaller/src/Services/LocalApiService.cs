@@ -92,9 +92,8 @@ namespace WebInstaller.Services
                 var model = JsonConvert.DeserializeObject<List<ApiModelDevice>>(File.ReadAllText("Predefined\\" + "models.json")).FirstOrDefault(m => m.Name.Equals(modelName, StringComparison.CurrentCultureIgnoreCase));
                 if (model == null)
                 {
-                    // Fallback is a relative path, while a found model gives a path under the
-                    // current directory.
-                    return "Images\\printer.png";
+                    // Both the fallback and a found model give a path under the current directory.
+                    return Path.Combine(Directory.GetCurrentDirectory(), "Images\\printer.png");
                 }
                 return Path.Combine(Directory.GetCurrentDirectory(), model.ImageUrl);
             });

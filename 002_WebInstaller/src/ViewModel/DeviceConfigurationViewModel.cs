@@ -271,12 +271,11 @@ namespace WebInstaller.ViewModel
             }
 
             // Only the first "Client Tool" component is used. It is paired with the first driver
-            // whose name contains "GX DRIVER" or "KX Driver", matched case-sensitively, on the
-            // same DeviceModel.
+            // whose name contains "GX DRIVER" or "KX DRIVER" on the same DeviceModel.
             var clientTool = Components.FirstOrDefault(c => c.Name.Contains("Client Tool"));
             if (clientTool != null)
             {
-                var componentToClient = Components.FirstOrDefault(c => (c.Name.Contains("GX DRIVER") || c.Name.Contains("KX Driver")) && c.DeviceModel.Equals(clientTool.DeviceModel));
+                var componentToClient = Components.FirstOrDefault(c => (c.Name.Contains("GX DRIVER") || c.Name.Contains("KX DRIVER")) && c.DeviceModel.Equals(clientTool.DeviceModel));
                 if (componentToClient != null)
                 {
                     componentToClient.IsForClientToolOpen = true;
