@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
@@ -72,6 +74,47 @@ namespace WebInstaller.Tests
         }
 
         [Fact]
+        public async Task CancelledProxyPromptEndsTheRequest()
+        {
+            // A server that asks for proxy credentials on every request; the prompt is cancelled.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var proxy = new HttpListener();
+            proxy.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            proxy.Start();
+            proxy.BeginGetContext(Refuse, proxy);
+            Settings.Default["DAMUrl"] = "http://127.0.0.1:" + port;
+            try
+            {
+                var devices = api.GetSupportedDevices();
+
+                Assert.Same(devices, await Task.WhenAny(devices, Task.Delay(15000)));
+                Assert.Empty(await devices);
+            }
+            finally
+            {
+                proxy.Close();
+            }
+        }
+
+        [Fact]
+        public async Task DeviceImageIsSavedBeforeAnyPackageIsDownloaded()
+        {
+            string packages = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages");
+            if (Directory.Exists(packages))
+            {
+                Directory.Delete(packages, true);
+            }
+            var device = (await api.GetSupportedDevices()).First();
+            Directory.CreateDirectory(Path.Combine(server.Catalogue, "images", device.Series.Name));
+            File.WriteAllText(Path.Combine(server.Catalogue, "images", device.Series.Name, device.Name + ".png"), "image");
+
+            Assert.Equal("image", File.ReadAllText(await api.SaveDeviceImage(device.Image)));
+        }
+
+        [Fact]
         public async Task MaintenanceUtilityIsDownloadedAndExtracted()
         {
             var device = (await api.GetSupportedDevices()).First();
@@ -101,6 +144,29 @@ namespace WebInstaller.Tests
             Assert.True(File.Exists(ready.Utility.ExecutablePath), ready.Utility.ExecutablePath);
             Assert.Equal("tool", File.ReadAllText(ready.Utility.ExecutablePath));
             Assert.Equal(UtilityPreparationStatus.FAILED, failed.Status);
+
+            // A package the extractor cannot open is a failure, not a utility without its files.
+            File.WriteAllText(Path.Combine(server.Catalogue, "utilities", "P3000_Series", "Maintenance_Menu.exe"), "not an archive");
+            var corrupt = new UtilityPreparationItem(utilities.Single(u => u.Name == "Maintenance Menu"));
+            Assert.Equal(UtilityPreparationStatus.FAILED, await service.Prepare(corrupt));
+        }
+
+        private static void Refuse(IAsyncResult result)
+        {
+            var proxy = (HttpListener)result.AsyncState;
+            try
+            {
+                var context = proxy.EndGetContext(result);
+                context.Response.StatusCode = 407;
+                context.Response.Close();
+                proxy.BeginGetContext(Refuse, proxy);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (HttpListenerException)
+            {
+            }
         }
     }
 }

@@ -72,6 +72,14 @@ namespace WebInstaller.Tests
             monitor.IsSelected = false;
             Assert.False(portMonitor.IsSelected || portMonitor.IsPrerequisite);
             Assert.True(portMonitor.IsEnabled);
+
+            // A prerequisite two selected components share stays while one of them is selected.
+            var viewer = Add(first, "Net Viewer", "6.2");
+            viewer.PrerequisiteComponents = new[] { "Network Print Monitor" };
+            monitor.IsSelected = true;
+            viewer.IsSelected = true;
+            monitor.IsSelected = false;
+            Assert.True(portMonitor.IsSelected && portMonitor.IsPrerequisite && !portMonitor.IsEnabled);
         }
 
         [Fact]

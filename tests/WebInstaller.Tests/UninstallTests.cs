@@ -19,7 +19,7 @@ namespace WebInstaller.Tests
     public class UninstallTests : IDisposable
     {
         private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-        private readonly string[] entries = { "webinstallertest-netviewer", "webinstallertest-editor", "webinstallertest-other" };
+        private readonly string[] entries = { "webinstallertest-netviewer", "webinstallertest-editor", "webinstallertest-other", "webinstallertest-filemanagement" };
         private readonly IInstallationService installation;
 
         public UninstallTests()
@@ -54,10 +54,7 @@ namespace WebInstaller.Tests
             {
                 // The icon cache is refreshed through Windows' ie4uinit; a script that does nothing
                 // stands in for it where the program looks for it.
-                string ie4uinit = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "ie4uinit.exe");
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ie4uinit)));
-                File.WriteAllText(ie4uinit, "#!/bin/sh\n");
-                System.Diagnostics.Process.Start("chmod", "+x \"" + Path.GetFullPath(ie4uinit) + "\"").WaitForExit();
+                Script(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "ie4uinit.exe"));
 
                 await SimpleIoc.Default.GetInstance<IUninstallationService>().Uninstall(item);
             }
@@ -70,6 +67,22 @@ namespace WebInstaller.Tests
             }
         }
 
+        [Fact]
+        public async Task AppStillListedAfterKmInstRemoveIsFailed()
+        {
+            using (var folder = new WorkingFolder())
+            {
+                // kminst's REMOVE is a script that removes nothing, so the app stays listed.
+                Entry(entries[3], "Jalrovik File Management Utility", "JALROVIK Corporation", Path.Combine(folder.Path, "uninst.exe"));
+                var item = new UninstallationItem(installation.GetInstalledApps().Single(c => c.RegKeyName == entries[3]));
+                var service = (UninstallationService)SimpleIoc.Default.GetInstance<IUninstallationService>();
+                service.UninstallerLocation = Script(Path.Combine(folder.Path, "kminst"));
+                Script(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "ie4uinit.exe"));
+
+                Assert.Equal(UninstallationStatus.FAILED, await service.Uninstall(item));
+            }
+        }
+
         public void Dispose()
         {
             using (RegistryKey uninstall = Registry.LocalMachine.CreateSubKey(UninstallKey))
@@ -79,6 +92,17 @@ namespace WebInstaller.Tests
                     uninstall.DeleteSubKeyTree(entry);
                 }
             }
+        }
+
+        /// <summary>
+        /// An executable script that does nothing, at the given path; returns its full path.
+        /// </summary>
+        private static string Script(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            File.WriteAllText(path, "#!/bin/sh\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.GetFullPath(path) + "\"").WaitForExit();
+            return Path.GetFullPath(path);
         }
 
         private static void Entry(string key, string name, string publisher, string uninstallString)

@@ -62,7 +62,7 @@ namespace WebInstaller.Controls
 
                         if (uri.IsFile)
                         {
-                            img.StreamSource = new FileStream(instance.Source, FileMode.Open, FileAccess.Read);
+                            img.StreamSource = new FileStream(uri.LocalPath, FileMode.Open, FileAccess.Read);
                         }
                         else
                         {
@@ -70,6 +70,8 @@ namespace WebInstaller.Controls
                         }
 
                         img.EndInit();
+                        // Decoded already, so the stream is no longer needed.
+                        img.StreamSource.Dispose();
                         instance.imageHolder.Source = img;
                         instance.placeholder.Visibility = Visibility.Hidden;
                         instance.imageHolder.Visibility = Visibility.Visible;

@@ -78,7 +78,8 @@ namespace WebInstaller.Converters
         /// </summary>
         public static string PlainTextToRtf(string plainText)
         {
-            var lines = plainText.Replace(@"\", @"\\").Replace("{", @"\{").Replace("}", @"\}");
+            // GetRtfUnicodeEscapedString escapes the control characters along with non-ASCII ones.
+            var lines = plainText;
 
             return @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}\f0\pard\qj" + GetRtfUnicodeEscapedString(lines).Replace(Environment.NewLine, " \\par ") + " }";
         }
@@ -104,7 +105,8 @@ namespace WebInstaller.Converters
             plainText = plainText.Replace("]", @"\b0 \par \par");
             // The match spans "=" to "[". Cutting one character from each end leaves only the
             // title, so "=Setup[" becomes "Setup". Escaped CR/LF pairs inside it are removed.
-            string title = match.Value.Substring(1, match.Value.Length - 2).Replace("\\u13?\\u10?", string.Empty);
+            // Text without that pattern has an empty title.
+            string title = match.Success ? match.Value.Substring(1, match.Value.Length - 2).Replace("\\u13?\\u10?", string.Empty) : string.Empty;
             // The title is sent as plain text, so listeners never see RTF codes.
             Messenger.Default.Send(new GetTitleMessage(RtfToPlainText(title)));
 

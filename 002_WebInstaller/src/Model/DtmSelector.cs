@@ -12,9 +12,9 @@ namespace WebInstaller.Model
             object item,  DependencyObject container)
         {
             DeviceModel dm = item as DeviceModel; 
-            // A null or empty Address selects WithoutModels; any other value, even whitespace,
-            // selects WithModels.
-            if (dm.Address == null || dm.Address == "")
+            // A null item, or a null or empty Address, selects WithoutModels; any other value, even
+            // whitespace, selects WithModels.
+            if (dm?.Address == null || dm.Address == "")
             {
                 return WithoutModels;
             }

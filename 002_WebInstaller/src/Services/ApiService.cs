@@ -153,6 +153,7 @@ namespace WebInstaller.Services
             // A new GUID name per call means repeat downloads never overwrite each other, and the
             // files are never cleaned up here.
             var location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", string.Format("{0}.png", Guid.NewGuid()));
+            Directory.CreateDirectory(Path.GetDirectoryName(location));
             await GetClient().DownloadFileTaskAsync(new Uri(url), location);
             return location;
         }
@@ -160,6 +161,7 @@ namespace WebInstaller.Services
         public async Task<string> SaveComponentPNF(string url)
         {
             var location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", string.Format("{0}.zip", Guid.NewGuid()));
+            Directory.CreateDirectory(Path.GetDirectoryName(location));
             await GetClient().DownloadFileTaskAsync(new Uri(url), location);
             return location;
         }

@@ -34,6 +34,12 @@ namespace WebInstaller.Services
 		private bool _askForProxy;
 
 		private bool _isFirstAskingProxy = true;
+
+		/// <summary>
+		/// Set when the user cancels the proxy prompt, so the request that asked gives up on its
+		/// 407 instead of asking again.
+		/// </summary>
+		private bool _isProxyPromptCancelled;
 		private readonly string _applicationName = "WebInstaller";
 
 		public DAMApiService(IMessagingService messagingService)
@@ -93,6 +99,7 @@ namespace WebInstaller.Services
 		{
 			WebClient webClient = new WebClient();
 
+			_isProxyPromptCancelled = false;
 			if (_askForProxy)
 			{
 				// A credential saved in the Windows Credential Manager under the application name
@@ -101,6 +108,7 @@ namespace WebInstaller.Services
 				if (credential == null)
 				{
 					credential = AskForProxyCredentials();
+					_isProxyPromptCancelled = credential == null;
 				}
 				if (credential != null)
 				{
@@ -203,9 +211,9 @@ namespace WebInstaller.Services
 			}
 			catch (WebException ex)
 			{
-				// A 407 is detected from the message text; each retry recurses, so repeated
-				// rejected credentials keep prompting with no retry limit.
-				if (ex.Message.Contains("(407)"))
+				// A 407 is detected from the message text; each retry recurses and prompts again
+				// until the user cancels the prompt.
+				if (ex.Message.Contains("(407)") && !_isProxyPromptCancelled)
 				{
 					await RetryForProxy();
 					return await GetSupportedDevices();
@@ -313,7 +321,7 @@ namespace WebInstaller.Services
 			}
 			catch (WebException ex)
 			{
-				if (ex.Message.Contains("(407)"))
+				if (ex.Message.Contains("(407)") && !_isProxyPromptCancelled)
 				{
 					await RetryForProxy();
 					return await GetDeviceComponents(seriesName, modelName);
@@ -373,13 +381,12 @@ namespace WebInstaller.Services
 							bool isJapanese = componentName.Contains("_Japanese");
 							if (!string.IsNullOrEmpty(excludedModels))
 							{
-								string[] excludedSeries = excludedModels.Split(',');
+								string[] excludedSeries = excludedModels.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 								bool excluded = false;
 								foreach (string excludedSery in excludedSeries)
 								{
 									// Prefix match, so an excluded entry "AB" also removes series
-									// "ABC"; an empty entry from a trailing comma matches every
-									// series.
+									// "ABC".
 									if (seriesName.StartsWith(excludedSery))
 									{
 										excluded = true;
@@ -463,7 +470,7 @@ namespace WebInstaller.Services
 			}
 			catch (WebException ex)
 			{
-				if (ex.Message.Contains("(407)"))
+				if (ex.Message.Contains("(407)") && !_isProxyPromptCancelled)
 				{
 					await RetryForProxy();
 					return await GetDeviceUtilities(seriesName, modelName);
@@ -507,7 +514,7 @@ namespace WebInstaller.Services
 
 							if (!string.IsNullOrEmpty(excludedModels))
 							{
-								string[] excludedSeries = excludedModels.Split(',');
+								string[] excludedSeries = excludedModels.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 								bool excluded = false;
 								foreach (string excludedSery in excludedSeries)
 								{
@@ -555,6 +562,7 @@ namespace WebInstaller.Services
 		{
 			var client = GetClient();
 			string location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", $"{Guid.NewGuid()}.zip");
+			Directory.CreateDirectory(Path.GetDirectoryName(location));
 			await client.DownloadFileTaskAsync(new Uri(url), location);
 			return location;
 		}
@@ -565,6 +573,7 @@ namespace WebInstaller.Services
 			{
 				var client = GetClient();
 				string location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", $"{Guid.NewGuid()}.png");
+				Directory.CreateDirectory(Path.GetDirectoryName(location));
 				try
 				{
 					await client.DownloadFileTaskAsync(new Uri(url), location);
@@ -573,7 +582,7 @@ namespace WebInstaller.Services
 				{
 					// Errors other than 407 are swallowed and the path is still returned, though
 					// the file may not exist.
-					if (ex.Message.Contains("(407)"))
+					if (ex.Message.Contains("(407)") && !_isProxyPromptCancelled)
 					{
 						await RetryForProxy();
 						return await SaveDeviceImage(url);

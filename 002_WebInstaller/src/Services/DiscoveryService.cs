@@ -133,8 +133,9 @@ namespace WebInstaller.Services
         /// </summary>
         public string GetUSBLocationFromName(string name)
         {
-            var managementObjSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_USBControllerDevice");
-            foreach (ManagementObject deviceInstance in managementObjSearcher.Get())
+            using (var managementObjSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_USBControllerDevice"))
+            using (var deviceInstances = managementObjSearcher.Get())
+            foreach (ManagementObject deviceInstance in deviceInstances)
             {
                 string dependent = deviceInstance["Dependent"].ToString();
                 // Case-insensitive match for the serial

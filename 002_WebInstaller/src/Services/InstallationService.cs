@@ -303,6 +303,13 @@ namespace WebInstaller.Services
                         extractedPackage = downloadLocation.ExtractedPackage;
                     }
                 }
+                catch
+                {
+                    // A priority item took the installation lock up front, and the finally below
+                    // that releases it is not reached.
+                    if (IsInPriorityList(item.Component.Name)) InstallationLock.Release();
+                    throw;
+                }
                 finally
                 {
                     DownloadLock.Release();
@@ -485,6 +492,8 @@ namespace WebInstaller.Services
                                     {
                                         item.Status = InstallationStatus.FAILED;
                                         await DeletePackage(packageLocation, extractedPackage).ConfigureAwait(false);
+                                        // The deleted files are no longer there for a later install to reuse.
+                                        DownloadedComponents.Remove(DownloadedComponents.FirstOrDefault(dc => dc.ExtractedPackage == extractedPackage));
                                         return item.Status;
                                     }
                                 }
@@ -616,11 +625,16 @@ namespace WebInstaller.Services
                 extractionProcess.Exited += (object sender, EventArgs args) =>
                 {
                     Log.Information("Finished extracting package {Package}", packageLocation);
-                    tcs.SetResult(basePath);
+                    if (extractionProcess.ExitCode != 0)
+                        tcs.SetException(new Exception($"Extraction of {packageLocation} failed with exit code {extractionProcess.ExitCode}"));
+                    else
+                        tcs.SetResult(basePath);
                     extractionProcess.Dispose();
                 };
 
                 extractionProcess.Start();
+                // The output is read, so a full pipe never stalls the extractor.
+                extractionProcess.BeginOutputReadLine();
                 return tcs.Task;
             }
             catch (Exception e)
@@ -1253,7 +1267,7 @@ namespace WebInstaller.Services
                 // Detect first using local lang code
                 string localLangCode = "Private." + LanguageCode.ToString().PadLeft(4, '0');
 
-                infLocation = data[localLangCode][INFLOCATION_IDENTIFIER];
+                infLocation = data[localLangCode]?[INFLOCATION_IDENTIFIER];
 
                 // Detect for the other thing if there is no inf location with localization
                 if (infLocation == null)
@@ -1710,15 +1724,15 @@ namespace WebInstaller.Services
             {
                 var data = Parser.ReadFile(pnfLocation);
 
-                string support = data["Default." + deviceModel + ".00c0"]["ChinaRed"];
+                string support = data["Default." + deviceModel + ".00c0"]?["ChinaRed"];
 
 
                 if (util.Is64Bit)
                 {
-                    support = data["Default." + deviceModel + ".x64.00c0"]["ChinaRed"];
+                    support = data["Default." + deviceModel + ".x64.00c0"]?["ChinaRed"];
                 }else if (util.IsArm)
                 {
-                    support = data["Default." + deviceModel + ".arm64.00c0"]["ChinaRed"];
+                    support = data["Default." + deviceModel + ".arm64.00c0"]?["ChinaRed"];
                 }
 
                 IList<string> parts = null;
@@ -1814,6 +1828,7 @@ namespace WebInstaller.Services
 
             Process ie4uinitProcess = CreateProcess(ie4uinitLocation, "-show");
             ie4uinitProcess.Start();
+            ie4uinitProcess.Dispose();
         }
 
         protected string GetRealTwoCodeID()
@@ -2288,7 +2303,8 @@ namespace WebInstaller.Services
             uint cReturned = 0;
             if (EnumPrinters(Flags, null, 2, IntPtr.Zero, 0, ref cbNeeded, ref cReturned))
             {
-                return null;
+                // Nothing needs a buffer: there are no printers.
+                return new PRINTER_INFO_2[0];
             }
 
             int lastWin32Error = Marshal.GetLastWin32Error();
@@ -2314,6 +2330,8 @@ namespace WebInstaller.Services
                     Marshal.FreeHGlobal(pAddr);
                     return printerInfo2;
                 }
+                lastWin32Error = Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(pAddr);
             }
 
             throw new System.ComponentModel.Win32Exception(lastWin32Error);

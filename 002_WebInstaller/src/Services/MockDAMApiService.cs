@@ -242,6 +242,11 @@ namespace WebInstaller.Services
 						string entryPoint = metadata.Value<string>("entryPoint");
 						bool hasDataCollection = metadata.Value<bool>("hasDataCollection");
 
+						// As in DAMApiService, an entry excludes every series whose name starts with it.
+						if (!string.IsNullOrEmpty(excludedModels) && excludedModels.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Any(seriesName.StartsWith))
+						{
+							continue;
+						}
 
 						string packageUrl = GetPackageUrl(seriesName, componentName);
 						// The configuration archive shares the installer's name with .zip instead
@@ -323,6 +328,11 @@ namespace WebInstaller.Services
 						string excludedModels = metadata.Value<string>("excludedModels");
 						string executablePath = metadata.Value<string>("executablePath");
 
+						if (!string.IsNullOrEmpty(excludedModels) && excludedModels.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Any(seriesName.StartsWith))
+						{
+							continue;
+						}
+
 						string packageUrl = GetUtilityUrl(seriesName, utilityName);
 
 						supportedUtilities.Add(new Utility()
@@ -352,6 +362,7 @@ namespace WebInstaller.Services
 		{
 			var client = GetClient();
 			string location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", $"{Guid.NewGuid()}.zip");
+			Directory.CreateDirectory(Path.GetDirectoryName(location));
 			await client.DownloadFileTaskAsync(new Uri(url), location);
 			return location;
 		}
@@ -361,6 +372,7 @@ namespace WebInstaller.Services
 		{
 			var client = GetClient();
 			string location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", $"{Guid.NewGuid()}.png");
+			Directory.CreateDirectory(Path.GetDirectoryName(location));
 			await client.DownloadFileTaskAsync(new Uri(url), location);
 			return location;
 		}

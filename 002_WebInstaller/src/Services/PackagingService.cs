@@ -191,9 +191,9 @@ namespace WebInstaller.Services
             {
                 string temppath = Path.Combine(destDirName, file.Name);
                 
-                // Copying with overwrite false throws if the destination file already exists.
-                // MoveNeededFiles avoids this by always copying into a freshly named folder.
-                file.CopyTo(temppath, false);
+                // Existing files are overwritten, so a copy retried after an IO error can pass over
+                // the files it already copied.
+                file.CopyTo(temppath, true);
             }
 
             if (copySubDirs)
@@ -250,7 +250,7 @@ namespace WebInstaller.Services
 
         private string WriteToModelListFile(IEnumerable<PackagingItem> items, string packagePath)
         {
-            Log.Information("Writing models with packages to the list file on {PackagePath}", items, packagePath);
+            Log.Information("Writing models with packages to the list file on {PackagePath}", packagePath);
             try
             {
                 var predefinedLocation = "Predefined";
@@ -666,9 +666,10 @@ namespace WebInstaller.Services
                         // The retry rebuilds the temporary folders and copies Releases itself on
                         // success. This outer attempt reports the retry's result rather than its
                         // own exit code.
-                        bool retrySucceeded = await CreateSetupFile(toolsPathDir, packagePath, true);
+                        bool retrySucceeded = false;
                         try
                         {
+                            retrySucceeded = await CreateSetupFile(toolsPathDir, packagePath, true);
                             if (process.ExitCode == 0)
                             {
                                 DirectoryCopy(tempSetupPath, setupPath, true);

@@ -83,13 +83,17 @@ namespace WebInstaller.Services
 
             uint pcbNeeded, pdwStatus;
             //Call AddPort in the printer with Parameter = portName
-            XcvData(hPrinter, "AddPort", pBytes, portBytes, IntPtr.Zero, 0, out pcbNeeded, out pdwStatus);
+            if (!XcvData(hPrinter, "AddPort", pBytes, portBytes, IntPtr.Zero, 0, out pcbNeeded, out pdwStatus))
+            {
+                // The call itself failed and the monitor set no status, so its error is returned.
+                pdwStatus = (uint)Marshal.GetLastWin32Error();
+            }
 
             //Close printer and unmanaged memory pointer
             ClosePrinter(hPrinter);
             Marshal.FreeHGlobal(pBytes);
-            // The result is the status reported by the port monitor (0 on success), not the return
-            // value of XcvData.
+            // The result is the status reported by the port monitor (0 on success), or the error of
+            // a failed XcvData call.
             return (int)pdwStatus;
         }
 
@@ -104,7 +108,8 @@ namespace WebInstaller.Services
                 {
                     pm.Get();
                     var port = pm.CreateInstance();
-                    port.SetPropertyValue("Name", ipAddress);
+                    // A port without a given name is named after its address.
+                    port.SetPropertyValue("Name", string.IsNullOrEmpty(portName) ? ipAddress : portName);
                     // Protocol 1 is raw printing, paired here with port 9100.
                     port.SetPropertyValue("Protocol", 1);
                     port.SetPropertyValue("HostAddress", ipAddress);
@@ -169,7 +174,9 @@ namespace WebInstaller.Services
             }
             else
             {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+                lastWin32Error = Marshal.GetLastWin32Error();
+                Marshal.FreeHGlobal(portsPointer);
+                throw new Win32Exception(lastWin32Error);
             }
         }
 

@@ -178,7 +178,7 @@ namespace WebInstaller.Services
             // Read-only access is enough here, because nothing is written back to the printer.
             def.DesiredAccess = PRINTER_ACCESS_USE;
             nRet = OpenPrinter(sPrinterName, out hPrinter, ref def);
-            if (nRet == 0 || (hPrinter.ToInt32() == 0))
+            if (nRet == 0 || (hPrinter == IntPtr.Zero))
             {
                 // 5 is ERROR_ACCESS_DENIED.
                 if (GetLastError() == 5)
@@ -231,10 +231,11 @@ namespace WebInstaller.Services
                             duplexOut = dm.dmDuplex;
                         }
                     }
+                    Marshal.FreeCoTaskMem(hPrinterMemory);
                 }
             }
             // here we clean up by freeing the resources we used
-            if (hPrinter.ToInt32() != 0) ClosePrinter(hPrinter);
+            if (hPrinter != IntPtr.Zero) ClosePrinter(hPrinter);
             return duplexOut;
         }
 
@@ -271,7 +272,7 @@ namespace WebInstaller.Services
                 // Full access is required because SetPrinter is called later on this handle.
                 def.DesiredAccess = PRINTER_ALL_ACCESS;
                 nRet = OpenPrinter(sPrinterName, out hPrinter, ref def);
-                if (nRet == 0 || (hPrinter.ToInt32() == 0))
+                if (nRet == 0 || (hPrinter == IntPtr.Zero))
                 {
                     if (GetLastError() == 5)
                         errorMessage = "Access denied -- See the article for more info.";
@@ -331,7 +332,7 @@ namespace WebInstaller.Services
                             // sets the DM to the printer.  In its function def, you
                             // see the use of DM_IN_BUFFER and DM_OUT_BUFFER.
                             nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                                pinfo8.pDevMode, pinfo8.pDevMode, 2 | 8);
+                                hDevModeMemory, hDevModeMemory, 2 | 8);
 
                             if (nRet < 0)
                             {
@@ -402,16 +403,16 @@ namespace WebInstaller.Services
                             }
                         }
                     }
+                    Marshal.FreeCoTaskMem(hDevModeMemory);
+                    Marshal.FreeCoTaskMem(hPrinterMemory);
                 }
-                if (hPrinter.ToInt32() != 0)
+                if (hPrinter != IntPtr.Zero)
                 {
                     ClosePrinter(hPrinter);
                 }
 
                 // Runs whenever the printer opened and the value was in range, even if the DEVMODE
-                // path above failed or the driver lacks duplex support. If the registry key is
-                // missing, the exception ends in the catch below, and the method then returns
-                // false with "Unknown error".
+                // path above failed or the driver lacks duplex support.
                 SetPrinterDuplexRegistries(sPrinterName, nDuplexSetting);
 
                 // This is a case-sensitive substring test on the printer name, not on the driver.
@@ -463,7 +464,7 @@ namespace WebInstaller.Services
                 // Full access is required because SetPrinter is called later on this handle.
                 def.DesiredAccess = PRINTER_ALL_ACCESS;
                 nRet = OpenPrinter(sPrinterName, out hPrinter, ref def);
-                if (nRet == 0 || (hPrinter.ToInt32() == 0))
+                if (nRet == 0 || (hPrinter == IntPtr.Zero))
                 {
                     if (GetLastError() == 5)
                         errorMessage = "Access denied -- See the article for more info.";
@@ -523,7 +524,7 @@ namespace WebInstaller.Services
                             // sets the DM to the printer.  In its function def, you
                             // see the use of DM_IN_BUFFER and DM_OUT_BUFFER.
                             nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                                                      pinfo9.pDevMode, pinfo9.pDevMode, 2 | 8);
+                                                      hDevModeMemory, hDevModeMemory, 2 | 8);
 
                             if (nRet < 0)
                             {
@@ -590,8 +591,10 @@ namespace WebInstaller.Services
                             }
                         }
                     }
+                    Marshal.FreeCoTaskMem(hDevModeMemory);
+                    Marshal.FreeCoTaskMem(hPrinterMemory);
                 }
-                if (hPrinter.ToInt32() != 0)
+                if (hPrinter != IntPtr.Zero)
                 {
                     ClosePrinter(hPrinter);
                 }
@@ -617,8 +620,8 @@ namespace WebInstaller.Services
 
         /// <summary>
         /// Writes the flag into both the 32-bit and the 64-bit registry view, so it is present
-        /// whichever view the driver reads. OpenSubKey returns null when the printer's
-        /// PrinterDriverData key does not exist, and SetValue then throws.
+        /// whichever view the driver reads. A view without the printer's PrinterDriverData key is
+        /// skipped.
         /// </summary>
         private void SetPrinterDuplexRegistries(string printerName, int value)
         {
@@ -630,11 +633,11 @@ namespace WebInstaller.Services
 
             using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(RegistryPath, true))
             {
-                key.SetValue(ValueName, duplexValue, RegistryValueKind.DWord);
+                key?.SetValue(ValueName, duplexValue, RegistryValueKind.DWord);
             }
             using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(RegistryPath, true))
             {
-                key.SetValue(ValueName, duplexValue, RegistryValueKind.DWord);
+                key?.SetValue(ValueName, duplexValue, RegistryValueKind.DWord);
             }
         }
 
@@ -695,9 +698,10 @@ namespace WebInstaller.Services
                 // set up a default struct to get a handle
                 PRINTER_DEFAULTS def = new PRINTER_DEFAULTS();
                 int nRet = 0;
-                def.DesiredAccess = PRINTER_ACCESS_USE;
+                // Full access is needed to write printer data.
+                def.DesiredAccess = PRINTER_ALL_ACCESS;
                 nRet = OpenPrinter(sPrinterName, out hPrinter, ref def);
-                if (nRet == 0 || (hPrinter.ToInt32() == 0))
+                if (nRet == 0 || (hPrinter == IntPtr.Zero))
                 {
                     if (GetLastError() == 5)
                         errorMessage = "Access denied -- See the article for more info.";
@@ -708,20 +712,19 @@ namespace WebInstaller.Services
 
                 // Type 4 is REG_DWORD, and 1 is written regardless of nMonitorSetting, which is
                 // only logged.
-                SetPrinterData(hPrinter, "StatusMonitor", 4, BitConverter.GetBytes(1),
+                uint statusMonitorResult = SetPrinterData(hPrinter, "StatusMonitor", 4, BitConverter.GetBytes(1),
                     sizeof(int));
-                SetPrinterData(hPrinter, "PrintNotify", 4, BitConverter.GetBytes(1),
+                uint printNotifyResult = SetPrinterData(hPrinter, "PrintNotify", 4, BitConverter.GetBytes(1),
                     sizeof(int));
 
-                // Only the last error left after the second SetPrinterData call is examined. The
-                // uint results of both calls are ignored.
-                if (GetLastError() != 0)
+                // Each call returns 0 (ERROR_SUCCESS) or its own error code.
+                if (statusMonitorResult != 0 || printNotifyResult != 0)
                 {
                     errorMessage = "Unable to set shared printer settings.";
                 }
 
                 bFlag = Convert.ToBoolean(nRet);
-                if (hPrinter.ToInt32() != 0)
+                if (hPrinter != IntPtr.Zero)
                 {
                     ClosePrinter(hPrinter);
                 }
@@ -755,7 +758,7 @@ namespace WebInstaller.Services
                 // Full access is needed to write printer data.
                 def.DesiredAccess = PRINTER_ALL_ACCESS;
                 nRet = OpenPrinter(sPrinterName, out hPrinter, ref def);
-                if (nRet == 0 || (hPrinter.ToInt32() == 0))
+                if (nRet == 0 || (hPrinter == IntPtr.Zero))
                 {
                     if (GetLastError() == 5)
                         errorMessage = "Access denied -- See the article for more info.";
@@ -764,16 +767,16 @@ namespace WebInstaller.Services
                     return bFlag;
                 }
 
-                SetPrinterDataEx(hPrinter, "PrinterDriverData", "ChinaRedEnabled", 4, BitConverter.GetBytes(1),
+                uint chinaRedResult = SetPrinterDataEx(hPrinter, "PrinterDriverData", "ChinaRedEnabled", 4, BitConverter.GetBytes(1),
                     sizeof(int));
 
-                if (GetLastError() != 0)
+                if (chinaRedResult != 0)
                 {
                     errorMessage = "Unable to enable china red in the printer data.";
                 }
 
                 bFlag = Convert.ToBoolean(nRet);
-                if (hPrinter.ToInt32() != 0)
+                if (hPrinter != IntPtr.Zero)
                 {
                     ClosePrinter(hPrinter);
                 }

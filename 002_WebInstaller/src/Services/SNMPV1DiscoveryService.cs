@@ -87,7 +87,7 @@ namespace WebInstaller.Services
                 }
                 catch (OperationCanceledException)
                 {
-                    Log.Information($"Cancelling discovery on {{IPAddress}}");
+                    Log.Information("Cancelling discovery on {IPAddress}", address);
                 }
                 catch (SocketException e)
                 {

@@ -759,8 +759,10 @@ namespace WebInstaller.Services
             {
                 try
                 {
-                    Socket socket = receiver.GetSocket();
-                    return request.GetResponse(millisecondsTimeout, receiver, socket);
+                    using (Socket socket = receiver.GetSocket())
+                    {
+                        return request.GetResponse(millisecondsTimeout, receiver, socket);
+                    }
                 }
                 catch (Lextm.SharpSnmpLib.Messaging.TimeoutException)
                 {
@@ -793,7 +795,7 @@ namespace WebInstaller.Services
         /// <summary>
         /// Like GetAsync, but the asynchronous send has no timeout, so each attempt is raced
         /// against Task.Delay. When the delay wins, the attempt counts as a miss and the pending
-        /// task is abandoned.
+        /// task is abandoned with its socket closed.
         /// </summary>
         internal static async Task<ISnmpMessage> GetOneAsync(ISnmpMessage request, IPAddress address, int port, int millisecondsTimeout, int retry)
         {
@@ -802,11 +804,14 @@ namespace WebInstaller.Services
             {
                 try
                 {
-                    Socket socket = receiver.GetSocket();
-                    Task<ISnmpMessage> task = request.GetResponseAsync(receiver, socket);
-                    if (await Task.WhenAny(task, Task.Delay(millisecondsTimeout)) == task)
+                    // Closing the socket also ends an abandoned pending receive.
+                    using (Socket socket = receiver.GetSocket())
                     {
-                        return await task;
+                        Task<ISnmpMessage> task = request.GetResponseAsync(receiver, socket);
+                        if (await Task.WhenAny(task, Task.Delay(millisecondsTimeout)) == task)
+                        {
+                            return await task;
+                        }
                     }
                 }
                 catch (Lextm.SharpSnmpLib.Messaging.TimeoutException)

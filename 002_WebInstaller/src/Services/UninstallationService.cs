@@ -167,9 +167,8 @@ namespace WebInstaller.Services
                         break;
                     case ComponentType.SCANNER:
 
-                        // A scanner named neither TWAIN nor WIA returns FAILED without updating
-                        // item.Status, which stays UNINSTALLING. The finally block still clears
-                        // the icon cache.
+                        // A scanner named neither TWAIN nor WIA is FAILED. The finally block still
+                        // clears the icon cache.
                         if (item.Component.Name.Contains("TWAIN"))
                         {
                             item.Status = await UninstallApp(component).ConfigureAwait(false);
@@ -180,7 +179,7 @@ namespace WebInstaller.Services
                         }
                         else
                         {
-                            return UninstallationStatus.FAILED;
+                            return item.Status = UninstallationStatus.FAILED;
                         }
                         break;
                     case ComponentType.APP:
@@ -354,6 +353,7 @@ namespace WebInstaller.Services
                 if (failedWithoutQuietCommand)
                 {
                     component.RemoveCmd = "";
+                    uninstallProcess.Dispose();
                     return await UninstallApp(component);
                 }
 
@@ -407,7 +407,7 @@ namespace WebInstaller.Services
         /// <summary>
         /// Closes a running FileManagementUtility instance, runs kminst REMOVE with the first PNF
         /// beside the uninstaller, and on success deletes the start menu and installer folders. The
-        /// returned status is always UNINSTALLED.
+        /// returned status is FAILED while the app is still among the installed apps.
         /// </summary>
         protected Task<UninstallationStatus> UninstallAppViaKmInst(Component component)
         {
@@ -461,7 +461,7 @@ namespace WebInstaller.Services
 
                 Log.Information("Uninstalling {ComponentName}: Command: {Command} ===== Returns: {Response} ===== ExitCode: {ExitCode}",
                     component.Name, command, response, exitCode);
-                task.SetResult(UninstallationStatus.UNINSTALLED);
+                task.SetResult(result);
 
                 return task.Task;
             }
@@ -562,6 +562,7 @@ namespace WebInstaller.Services
 
             Process clearIconCache = CreateProcess(ie4uinitPath, "-show");
             clearIconCache.Start();
+            clearIconCache.Dispose();
         }
     }
 

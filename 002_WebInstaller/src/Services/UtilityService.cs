@@ -229,11 +229,16 @@ namespace WebInstaller.Services
                 {
                     Log.Information("Finished extracting package {Package}", packageLocation);
 
-                    tcs.SetResult(basePath);
+                    if (extractionProcess.ExitCode != 0)
+                        tcs.SetException(new Exception($"Extraction of {packageLocation} failed with exit code {extractionProcess.ExitCode}"));
+                    else
+                        tcs.SetResult(basePath);
                     extractionProcess.Dispose();
                 };
 
                 extractionProcess.Start();
+                // The output is read, so a full pipe never stalls the extractor.
+                extractionProcess.BeginOutputReadLine();
 
                 return tcs.Task;
 

@@ -234,6 +234,9 @@ namespace WebInstaller.ViewModel
         [HandleProcessCorruptedStateExceptions]
         private async void ExecuteRetrieveComponents(ObservableCollection<DeviceModel> models)
         {
+            // This run's own source, so a run left running after a cancel never reads a newer
+            // run's source.
+            var retrievalCancellationTokenSource = new CancellationTokenSource();
             try
             {
                 // Clears the filter before the lists are rebuilt, so the view binds to the full
@@ -241,7 +244,7 @@ namespace WebInstaller.ViewModel
                 FilterKey = "";
                 // A fresh source for each run, so a cancel from an earlier run does not stop this
                 // one. Cancel only reaches the current source.
-                _retrievalCancellationTokenSource = new CancellationTokenSource();
+                _retrievalCancellationTokenSource = retrievalCancellationTokenSource;
 
                 IsRetrieving = true;
                 
@@ -256,20 +259,21 @@ namespace WebInstaller.ViewModel
                     d.Components.Clear();
                 }
                
-                await _componentService.RefreshInstalledList(_retrievalCancellationTokenSource.Token);
+                await _componentService.RefreshInstalledList(retrievalCancellationTokenSource.Token);
 
                 foreach (DeviceModel model in DeviceModels.ToList())
                 {
                     // After ConfigureAwait(false) the rest may run off the UI thread, so every
                     // collection change and selection rule goes through the dispatcher.
-                    await _componentService.GetComponents(model, _retrievalCancellationTokenSource.Token).ForEachAsync(component =>
+                    await _componentService.GetComponents(model, retrievalCancellationTokenSource.Token).ForEachAsync(component =>
                     {
                         // Cancellation skips the remaining components, but only the ones from this
                         // device's enumeration. Later devices are still queried and stop in the
                         // same way.
-                        if (_retrievalCancellationTokenSource.Token.IsCancellationRequested)
+                        if (retrievalCancellationTokenSource.Token.IsCancellationRequested)
                         {
-                            IsRetrieving = false;
+                            // Only the latest run clears the flag.
+                            if (_retrievalCancellationTokenSource == retrievalCancellationTokenSource) IsRetrieving = false;
                             return;
                         }
 
@@ -301,7 +305,7 @@ namespace WebInstaller.ViewModel
             {
                 Log.Error(e, "Error while searching for components");
             }
-            IsRetrieving = false;
+            if (_retrievalCancellationTokenSource == retrievalCancellationTokenSource) IsRetrieving = false;
         }
 
         private RelayCommand _cancelRetrieveCommand;
@@ -542,7 +546,7 @@ namespace WebInstaller.ViewModel
             {
                 // Selecting a component selects and locks the prerequisites that are not installed
                 // but are still enabled. Deselecting releases every prerequisite that is not
-                // installed, even one another component still needs.
+                // installed and that no other selected component still needs.
                 if (component.IsSelected)
                 {
                     foreach (Component c in component.DeviceModel.Components)
@@ -559,7 +563,8 @@ namespace WebInstaller.ViewModel
                 {
                     foreach (Component c in component.DeviceModel.Components)
                     {
-                        if (component.PrerequisiteComponents.Contains(c.Name) && !c.IsInstalled)
+                        if (component.PrerequisiteComponents.Contains(c.Name) && !c.IsInstalled
+                            && !component.DeviceModel.Components.Any(o => o.IsSelected && o.PrerequisiteComponents.Contains(c.Name)))
                         {
                             c.IsEnabled = true;
                             c.IsSelected = false;

@@ -212,6 +212,9 @@ namespace WebInstaller.ViewModel
 		/// </summary>
 		public async void ExecuteRetrieveUninstallItems(ObservableCollection<Component> uninstallitems)
 		{
+			// This run's own source, so a run left running after a cancel never reads a newer
+			// run's source.
+			var retrievalCancellationTokenSource = new CancellationTokenSource();
 			try
 			{
 				// Clears the filter first so the view shows the full list that is about to be
@@ -219,18 +222,19 @@ namespace WebInstaller.ViewModel
 				FilterKey = "";
 				// Each run gets a fresh source, so a cancel from an earlier run does not stop this
 				// one.
-				_retrievalCancellationTokenSource = new CancellationTokenSource();
+				_retrievalCancellationTokenSource = retrievalCancellationTokenSource;
 				IsRetrieving = true;
 				DeviceModels.Clear();
 				RaisePropertyChanged(IsAllSelectedPropertyName);
 				RaisePropertyChanged(HasSelectedComponentsPropertyName);
-				var installedComponents = await _installationService.GetInstalledList(_retrievalCancellationTokenSource.Token, false);
+				var installedComponents = await _installationService.GetInstalledList(retrievalCancellationTokenSource.Token, false);
 
 				// Cancellation is only checked after the service returns; the partial result is
 				// then discarded and the list stays empty.
-				if (_retrievalCancellationTokenSource.Token.IsCancellationRequested)
+				if (retrievalCancellationTokenSource.Token.IsCancellationRequested)
 				{
-					IsRetrieving = false;
+					// Only the latest run clears the flag.
+					if (_retrievalCancellationTokenSource == retrievalCancellationTokenSource) IsRetrieving = false;
 					return;
 				}
 
@@ -281,7 +285,7 @@ namespace WebInstaller.ViewModel
 				// This runs after success, failure and cancellation alike.
 				_installationService.ScanHardwareChanges();
 			}
-			IsRetrieving = false;
+			if (_retrievalCancellationTokenSource == retrievalCancellationTokenSource) IsRetrieving = false;
 		}
 		#endregion
 

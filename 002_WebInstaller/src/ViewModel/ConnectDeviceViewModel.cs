@@ -82,6 +82,9 @@ namespace WebInstaller.ViewModel
         public RelayCommand SelectDeviceCommand =>
             _selectDeviceCommand ?? (_selectDeviceCommand = new RelayCommand(() =>
             {
+                // With no device selected there is nothing to set up.
+                if (GetSelectedComponent() == null) return;
+
                 var wifisetupToolPath = "";
                 // A 32-bit process sees the x86 folder through %PROGRAMFILES%, so 64-bit systems
                 // use %ProgramW6432% to reach the native Program Files.
@@ -94,8 +97,7 @@ namespace WebInstaller.ViewModel
                     wifisetupToolPath = Path.Combine(Environment.ExpandEnvironmentVariables("%PROGRAMFILES%"), @"Jalrovik", @"wifisetup", "WifiSetupToolMain.exe");
                 }
 
-                // This expects a component with IsSelected set. The tool takes language, model,
-                // driver and address in this order.
+                // The tool takes language, model, driver and address in this order.
                 var arguments = QuoteArgument(CultureInfo.CurrentCulture.TwoLetterISOLanguageName) +
                                 " " + QuoteArgument(GetSelectedComponent().FullModelName) +
                                 " " + QuoteArgument(GetSelectedComponent().FullDriverName) +
@@ -113,6 +115,7 @@ namespace WebInstaller.ViewModel
 
                 // This blocks the calling thread until the setup tool closes.
                 process.WaitForExit();
+                process.Dispose();
 
                 IsNotPreparing = false;
             }));
@@ -190,6 +193,7 @@ namespace WebInstaller.ViewModel
         {
             Components.Clear();
             DeviceConfigComponents.Clear();
+            IsConfigurable = false;
             foreach (var component in message.Components)
             {
                 DeviceConfigComponents.Add(component);
@@ -204,7 +208,7 @@ namespace WebInstaller.ViewModel
                         {
                             Components.Add(component);
                             // This runs only when at least one component is listed. Otherwise
-                            // IsConfigurable keeps its previous value.
+                            // IsConfigurable stays false.
                             IsConfigurable = message.IsConfigurable;
                         }
                     }

@@ -283,6 +283,9 @@ namespace WebInstaller.ViewModel
         [HandleProcessCorruptedStateExceptions]
         private async void ExecuteSearchCommand()
         {
+            // This search's own source, so a search left running after a cancel never reads a
+            // newer search's source.
+            var discoveryCancellationTokenSource = new CancellationTokenSource();
             try
             {
                 // Clearing the key drops any filter before DiscoveredModels is emptied and
@@ -291,14 +294,14 @@ namespace WebInstaller.ViewModel
                 RaisePropertyChanged(IsAddCustomDeviceShownPropertyName);
                 // A fresh source per search, because a source that has been cancelled stays
                 // cancelled and would stop the new search at once.
-                _discoveryCancellationTokenSource = new CancellationTokenSource();
+                _discoveryCancellationTokenSource = discoveryCancellationTokenSource;
                 IsSearching = true;
                 DiscoveredModels.Clear();
                 RaisePropertyChanged(HasSelectedModelsPropertyName);
 
                 if (Globals.IsForMaintenanceFlow)
                 {
-                    var components = await _installationService.GetInstalledList(_discoveryCancellationTokenSource.Token, true);
+                    var components = await _installationService.GetInstalledList(discoveryCancellationTokenSource.Token, true);
 
                     List<DeviceModel> installedDevices = new List<DeviceModel>();
 
@@ -339,7 +342,7 @@ namespace WebInstaller.ViewModel
 
                 // In the maintenance flow, installed devices come first and network discovery
                 // still runs after them. Duplicates go by DeviceModel equality.
-                await _discoveryService.GetDevices(_discoveryCancellationTokenSource.Token)
+                await _discoveryService.GetDevices(discoveryCancellationTokenSource.Token)
                     .ForEachAsync((deviceModel) =>
                     {
                         Application.Current.Dispatcher.Invoke(() =>
@@ -351,13 +354,14 @@ namespace WebInstaller.ViewModel
                         });
                     }).ConfigureAwait(false);
 
-                // After ConfigureAwait(false) this may run off the UI thread. A cancel or an error
-                // skips it, so IsSearching then stays true.
-                IsSearching = false;
+                // After ConfigureAwait(false) this may run off the UI thread. Only the latest search
+                // clears the flag, here or after a cancel or an error.
+                if (_discoveryCancellationTokenSource == discoveryCancellationTokenSource) IsSearching = false;
             }
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "Error while trying to search devices");
+                if (_discoveryCancellationTokenSource == discoveryCancellationTokenSource) IsSearching = false;
             }
         }
 

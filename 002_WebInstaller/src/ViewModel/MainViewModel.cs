@@ -91,8 +91,9 @@ namespace WebInstaller.ViewModel
 
         private void ExecuteShowLogsCommand()
         {
-            // The relative "logs" path resolves against the current working directory;
-            // EnumerateFiles throws if that folder is missing.
+            // The relative "logs" path resolves against the current working directory; with no such
+            // folder there is nothing to show.
+            if (!Directory.Exists("logs")) return;
             var files = Directory.EnumerateFiles("logs", "*.log").OrderByDescending(f => new FileInfo(f).LastWriteTime);
 
             // With no log files nothing opens; otherwise the most recently written file is shown.

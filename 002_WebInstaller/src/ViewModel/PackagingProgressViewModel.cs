@@ -42,14 +42,13 @@ namespace WebInstaller.ViewModel
         /// </summary>
         public bool IsPackaging { get { return Items.Any(item => item.IsPackagingOngoing); } }
         /// <summary>
-        /// True as soon as any one item is packaged or failed, not when all are; an empty Items
-        /// gives false.
+        /// True once every item is packaged or failed; an empty Items gives false.
         /// </summary>
-        public bool IsAllPackaged { get { return Items.Any(item => item.Status == PackagingStatus.PACKAGED || item.Status == PackagingStatus.FAILED); } }
+        public bool IsAllPackaged { get { return Items.Any() && Items.All(item => item.Status == PackagingStatus.PACKAGED || item.Status == PackagingStatus.FAILED); } }
         /// <summary>
-        /// True when at least one item packaged, regardless of how many others failed.
+        /// True when every item packaged and none failed; an empty Items gives false.
         /// </summary>
-        public bool IsAllPackagedWithoutFailed { get { return Items.Any(item => item.Status == PackagingStatus.PACKAGED); } }
+        public bool IsAllPackagedWithoutFailed { get { return Items.Any() && Items.All(item => item.Status == PackagingStatus.PACKAGED); } }
 
         public PackagingProgressViewModel(IPackagingService packagingService)
         {

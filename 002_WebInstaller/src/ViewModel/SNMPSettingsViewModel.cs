@@ -69,7 +69,8 @@ namespace WebInstaller.ViewModel
                 SelectedHash = SelectedHash,
                 PrivacyPassword = PrivacyPassword,
                 IsPrivacyEnabled = IsPrivacyEnabled,
-                SelectedEncryption = SelectedEncryption
+                SelectedEncryption = SelectedEncryption,
+                Timeout = Timeout
             };
         }
 
@@ -245,13 +246,12 @@ namespace WebInstaller.ViewModel
 
         public void LogSettings()
         {
-            // The authentication password is written only as a mask, or as blank when it is empty.
-            // The privacy password and community are handled differently: the privacy password is
-            // not logged at all.
+            // The community and the authentication password are written only as a mask, or as
+            // blank when empty. The privacy password is not logged at all.
             Log.Information(
     "SNMP Settings" +
     "\nSNMP Version: " + Version +
-    "\nRead community: " + ReadCommunity +
+    "\nRead community: " + (string.IsNullOrEmpty(ReadCommunity) ? "" : "********") +
     "\nUsername: " + Username +
     "\nPassword: " + (string.IsNullOrEmpty(AuthenticationPassword) ? "" : "********") +
     $"\nAuthentication: {IsAuthenticationEnabled}\n" +

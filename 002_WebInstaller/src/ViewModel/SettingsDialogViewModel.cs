@@ -219,7 +219,7 @@ namespace WebInstaller.ViewModel
                 // SNMP settings live only in this shared reference. They are not written to
                 // Properties.Settings.
                 Globals.SNMPSettingsVM = SNMPSettingsVM;
-                string lastSelectedLanguage = SelectedLanguage;
+                string lastSelectedLanguage = WebInstaller.Properties.Settings.Default.Language;
 
                 WebInstaller.Properties.Settings.Default.PackageLocation = PackageLocation;
                 WebInstaller.Properties.Settings.Default.Language = SelectedLanguage;

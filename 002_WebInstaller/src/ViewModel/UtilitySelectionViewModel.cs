@@ -203,8 +203,9 @@ namespace WebInstaller.ViewModel
         private async void ExecuteRetrieveUtilities(ObservableCollection<DeviceModel> models)
         {
             // A new token source is made for every run because a cancelled source stays cancelled
-            // and would stop every later retrieval at once.
-            _retrievalCancellationTokenSource = new CancellationTokenSource();
+            // and would stop every later retrieval at once. The run keeps its own, so a run left
+            // running after a cancel never reads a newer run's source.
+            var retrievalCancellationTokenSource = _retrievalCancellationTokenSource = new CancellationTokenSource();
 
             IsRetrieving = true;
             // Utilities from an earlier run must not mix with the new set of models.
@@ -220,22 +221,23 @@ namespace WebInstaller.ViewModel
                 DeviceModels.Add(d);
             }
 
-            // Begin retrieval process
-            foreach (DeviceModel model in DeviceModels)
+            // Begin retrieval process; a copy, as a newer run may clear DeviceModels meanwhile.
+            foreach (DeviceModel model in DeviceModels.ToList())
             {
                 // Get batch of utilities and place them in notification collection
                 // This will notify listeners every time an item is added to the collection
                 // This method can take a long time to complete, but we'll see our results quicker using this method!
                 await _utilityService.GetUtilities
-                    (model, _retrievalCancellationTokenSource.Token)
+                    (model, retrievalCancellationTokenSource.Token)
                     .ForEachAsync((utility) =>
                     {
                         // After cancellation the remaining items are skipped one at a time; the
                         // loop over models still continues, and each later call receives the same
                         // cancelled token.
-                        if (_retrievalCancellationTokenSource.Token.IsCancellationRequested)
+                        if (retrievalCancellationTokenSource.Token.IsCancellationRequested)
                         {
-                            IsRetrieving = false;
+                            // Only the latest run clears the flag.
+                            if (_retrievalCancellationTokenSource == retrievalCancellationTokenSource) IsRetrieving = false;
                             return;
                         }
 
@@ -258,7 +260,7 @@ namespace WebInstaller.ViewModel
                         });
                     }).ConfigureAwait(false);
             }
-            IsRetrieving = false;
+            if (_retrievalCancellationTokenSource == retrievalCancellationTokenSource) IsRetrieving = false;
         }
 
         // Command to cancel the utilities retrieval
@@ -371,9 +373,9 @@ namespace WebInstaller.ViewModel
             switch (message)
             {
                 case GenericActionMessage.STARTRETRIEVEUTILITIES:
-                    // Passing null gives ExecuteRetrieveUtilities a null models argument, and
-                    // models.ToList() then throws.
-                    RetrieveUtilities.Execute(null);
+                    // Retrieves again for the models already listed, copied as in
+                    // HandleRetrieveUtilitiesMessage.
+                    RetrieveUtilities.Execute(new ObservableCollection<DeviceModel>(DeviceModels));
                     break;
                 case GenericActionMessage.TOGGLEUTILITYSELECTION:
                     this.RaisePropertyChanged(HasSelectedUtilitiesPropertyName);
