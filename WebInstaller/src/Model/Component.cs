@@ -413,22 +413,22 @@ namespace WebInstaller.Model
         {
             //try removing "trailing zeroes"
             string installed = Regex.Replace(this.Version, @"\.0$", string.Empty);
-            string tobechecked = Regex.Replace(componentToBeChecked.Version, @"\.0$", string.Empty);
+            string toBeChecked = Regex.Replace(componentToBeChecked.Version, @"\.0$", string.Empty);
 
             if (!installed.Contains("."))
             {
                 installed = installed + ".0";
             }
 
-            if (!tobechecked.Contains("."))
+            if (!toBeChecked.Contains("."))
             {
-                tobechecked = tobechecked + ".0";
+                toBeChecked = toBeChecked + ".0";
             }
 
-            Version CurrentlyInstalledVersion = new Version(installed);
-            Version ComponentToBeCheckedVersion = new Version(tobechecked);
+            Version currentlyInstalledVersion = new Version(installed);
+            Version componentToBeCheckedVersion = new Version(toBeChecked);
 
-            return ComponentToBeCheckedVersion.CompareTo(CurrentlyInstalledVersion);
+            return componentToBeCheckedVersion.CompareTo(currentlyInstalledVersion);
         }
 
         private void RegisterReceivers()

@@ -164,9 +164,9 @@ namespace WebInstaller.Services
             }
 
             var installedList = await GetInstalledList(System.Threading.CancellationToken.None);
-            string problableInstallName = GetProbableInstallName(component.DeviceModel, component.Name);
+            string probableInstallName = GetProbableInstallName(component.DeviceModel, component.Name);
             Component installed = installedList.FirstOrDefault(i =>
-                component.Name.Equals("Jalrovik WIA Driver") ? i.Name.EndsWith(problableInstallName) || i.Name.EndsWith(problableInstallName + " (USB)") : i.Name.EndsWith(problableInstallName)
+                component.Name.Equals("Jalrovik WIA Driver") ? i.Name.EndsWith(probableInstallName) || i.Name.EndsWith(probableInstallName + " (USB)") : i.Name.EndsWith(probableInstallName)
             );
 
             if (installed == null) return InstallationStatus.NOTINSTALLED;
@@ -191,7 +191,7 @@ namespace WebInstaller.Services
 			try
 			{
 				var tcs = new TaskCompletionSource<IList<Prerequisite>>();
-				IList<Prerequisite> Prequisites = new List<Prerequisite>();
+				IList<Prerequisite> prerequisites = new List<Prerequisite>();
 				string driverIdentifier = GetDriverIdentifier(pnfLocation);
 				string mainTarget = GetMainTarget(pnfLocation);
 
@@ -205,10 +205,10 @@ namespace WebInstaller.Services
 					{
 						Prerequisite res = JsonConvert.DeserializeObject<Prerequisite>(r);
 						res.Result = Prerequisite.IsInstalled(res.Name, res.Result);
-						Prequisites.Add(res);
+						prerequisites.Add(res);
 					}
 				}
-				tcs.SetResult(Prequisites);
+				tcs.SetResult(prerequisites);
 				return tcs.Task;
 			}
 			catch (Exception e)
@@ -281,14 +281,12 @@ namespace WebInstaller.Services
                     if (!Settings.Default.UsePredefined && downloadLocation == null)
                     {
                         item.Status = InstallationStatus.DOWNLOADING;
-                        string extractedDownloadLocation = await DownloadPackage(item).ConfigureAwait(false);
-                        packageLocation = extractedDownloadLocation;
+                        packageLocation = await DownloadPackage(item).ConfigureAwait(false);
                     }
 
                     if (downloadLocation == null)
                     {
-                        string extractedDownloadLocation = await ExtractPackage(packageLocation).ConfigureAwait(false);
-                        extractedPackage = extractedDownloadLocation;
+                        extractedPackage = await ExtractPackage(packageLocation).ConfigureAwait(false);
                         DownloadedComponents.Add(new DownloadLocation
                         {
                             ComponentName = item.Component.Name,
@@ -431,14 +429,12 @@ namespace WebInstaller.Services
                     else if (downloadLocation == null)
                     {
                         item.Status = InstallationStatus.DOWNLOADING;
-                        string extractedDownloadLocation = await DownloadPackage(item).ConfigureAwait(false);
-                        packageLocation = extractedDownloadLocation;
+                        packageLocation = await DownloadPackage(item).ConfigureAwait(false);
                     }
 
                     if (downloadLocation == null)
                     {
-                        string extractedDownloadLocation = await ExtractPackage(packageLocation).ConfigureAwait(false);
-                        extractedPackage = extractedDownloadLocation;
+                        extractedPackage = await ExtractPackage(packageLocation).ConfigureAwait(false);
                         DownloadedComponents.Add(new DownloadLocation
                         {
                             ComponentName = item.Component.Name,
@@ -736,13 +732,13 @@ namespace WebInstaller.Services
                     IList<string> chinaRedSupport = GetChinaRedSupport(device.CleanName, pnfLocation);
                     if (chinaRedSupport != null)
                     {
-                        string CleanPluginPath = chinaRedSupport[1];
-                        CleanPluginPath = CleanPluginPath.Replace("<System32>", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32"));
+                        string cleanPluginPath = chinaRedSupport[1];
+                        cleanPluginPath = cleanPluginPath.Replace("<System32>", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32"));
 						if (errorCode == 64 && chinaRedSupport[0] == "1" && CultureInfo.CurrentCulture.TwoLetterISOLanguageName == "zh")
                         {
                             //get the unique files that end in the second part of the char
 
-                            var files = Directory.EnumerateFiles(Path.GetDirectoryName(CleanPluginPath), "*" + Path.GetFileName(CleanPluginPath).Split('*')[1]).Where(f => Path.GetFileName(f).StartsWith(Path.GetFileName(CleanPluginPath).Split('*')[0]));
+                            var files = Directory.EnumerateFiles(Path.GetDirectoryName(cleanPluginPath), "*" + Path.GetFileName(cleanPluginPath).Split('*')[1]).Where(f => Path.GetFileName(f).StartsWith(Path.GetFileName(cleanPluginPath).Split('*')[0]));
                             _pluginService.Enable(fullModelName, files.First());
                         }
                     }
@@ -1498,27 +1494,27 @@ namespace WebInstaller.Services
                 string packageCategory = data[INFORMATION_IDENTIFIER][CATEGORY_IDENTIFIER];
                 packageCategory = packageCategory.Trim('\\', '"');
 
-                var TYPE = ComponentType.UNKNOWN;
+                var type = ComponentType.UNKNOWN;
                 string driver = GetDriverIdentifier(pnfLocation);
                 switch (packageCategory)
                 {
                     case "DRIVER":
                         if (driver.Contains("WIA") || driver.Contains("TWAIN"))
                         {
-                            TYPE = ComponentType.SCANNER;
+                            type = ComponentType.SCANNER;
                         }
                         else
                         {
-                            TYPE = ComponentType.PRINTER;
+                            type = ComponentType.PRINTER;
                         }
                         break;
-                    case "UTILITY": TYPE = ComponentType.UTIL; break;
+                    case "UTILITY": type = ComponentType.UTIL; break;
                 }
 
-                Log.Information("Finished retrieving package category: {pacakgeCategory}", packageCategory);
+                Log.Information("Finished retrieving package category: {PackageCategory}", packageCategory);
 
 
-                return TYPE;
+                return type;
             }
             catch (Exception e)
             {
@@ -1835,35 +1831,35 @@ namespace WebInstaller.Services
         {
 
             CultureInfo culture = CultureInfo.CurrentCulture;
-            string thelanguageisocodeaas = "";
+            string languageIsoCode = "";
 
             //to check the ISO code belongs to given culture info
             if (TwoCodeLanguage.ContainsKey(culture.TwoLetterISOLanguageName))
             {
-                thelanguageisocodeaas = culture.TwoLetterISOLanguageName;
+                languageIsoCode = culture.TwoLetterISOLanguageName;
             }
             else if (culture.TwoLetterISOLanguageName == "zh")
             {
                 if (culture.EnglishName.Contains("Simplified"))
                 {
-                    thelanguageisocodeaas = "zh-Hans";
+                    languageIsoCode = "zh-Hans";
                 }
                 else if (culture.EnglishName.Contains("Traditional"))
                 {
-                    thelanguageisocodeaas = "zh-Hant";
+                    languageIsoCode = "zh-Hant";
                 }
             }
             else
             {
-                thelanguageisocodeaas = "en";
+                languageIsoCode = "en";
             }
 
-            return thelanguageisocodeaas;
+            return languageIsoCode;
         }
 
         protected int GetLocaleID()
         {
-            string isolanguagecode = GetRealTwoCodeID();
+            string isoLanguageCode = GetRealTwoCodeID();
             Dictionary<string, int> dict = new Dictionary<string, int>
         {
             {"ar",1},
@@ -1892,11 +1888,9 @@ namespace WebInstaller.Services
             {"sv",29},
             {"tr",31}
         };
-            int _result = dict["en"];
-
-            if (dict.TryGetValue(isolanguagecode, out _result))
+            if (dict.TryGetValue(isoLanguageCode, out int result))
             {
-                return _result;
+                return result;
             }
             else
             {
@@ -1905,7 +1899,7 @@ namespace WebInstaller.Services
         }
         protected string GetLocaleString()
         {
-            string isolanguagecode = GetRealTwoCodeID();
+            string isoLanguageCode = GetRealTwoCodeID();
             Dictionary<string, string> dict = new Dictionary<string, string>
         {
             {"ar","Arabic"},
@@ -1934,10 +1928,9 @@ namespace WebInstaller.Services
             {"sv","Swedish"},
             {"tr","Turkish"}
         };
-            string _result = dict["en"];
-            if (dict.TryGetValue(isolanguagecode, out _result))
+            if (dict.TryGetValue(isoLanguageCode, out string result))
             {
-                return _result;
+                return result;
             }
             else
             {
@@ -2092,9 +2085,7 @@ namespace WebInstaller.Services
         {
             IList<Component> installedList = new List<Component>();
 
-            string uninstallGenericLoc;
-
-            uninstallGenericLoc = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+            string uninstallGenericLoc = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
             var views = new List<RegistryView>() { RegistryView.Registry32, RegistryView.Registry64 };
 
@@ -2324,7 +2315,7 @@ namespace WebInstaller.Services
                     for (int i = 0; i < cReturned; i++)
                     {
                         printerInfo2[i] = (PRINTER_INFO_2)Marshal.PtrToStructure(new System.IntPtr(offset), type);
-                        offset = (long)(offset + structSize);
+                        offset += structSize;
                     }
 
                     Marshal.FreeHGlobal(pAddr);

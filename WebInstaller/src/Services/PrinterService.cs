@@ -208,7 +208,7 @@ namespace WebInstaller.Services
                     // DEVMODE for the printer and puts it in the IntPtr
                     // location that is specified.
                     nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                        hPrinterMemory, IntPtr.Zero, 2);
+                        hPrinterMemory, IntPtr.Zero, DM_OUT_BUFFER);
                     if (nRet < 0)// cancel
                     {
                         errorMessage = "Cannot get the DEVMODE structure.";
@@ -297,7 +297,7 @@ namespace WebInstaller.Services
                     // Then we get the DEVMODE structure and put it
                     // in our memory.
                     nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                        hDevModeMemory, IntPtr.Zero, 2);
+                        hDevModeMemory, IntPtr.Zero, DM_OUT_BUFFER);
                     if (nRet < 0)
                     {
                         errorMessage = "Cannot get the DEVMODE structure.";
@@ -332,7 +332,7 @@ namespace WebInstaller.Services
                             // sets the DM to the printer.  In its function def, you
                             // see the use of DM_IN_BUFFER and DM_OUT_BUFFER.
                             nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                                hDevModeMemory, hDevModeMemory, 2 | 8);
+                                hDevModeMemory, hDevModeMemory, DM_OUT_BUFFER | DM_IN_BUFFER);
 
                             if (nRet < 0)
                             {
@@ -489,7 +489,7 @@ namespace WebInstaller.Services
                     // Then we get the DEVMODE structure and put it
                     // in our memory.
                     nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                                              hDevModeMemory, IntPtr.Zero, 2);
+                                              hDevModeMemory, IntPtr.Zero, DM_OUT_BUFFER);
                     if (nRet < 0)
                     {
                         errorMessage = "Cannot get the DEVMODE structure.";
@@ -524,7 +524,7 @@ namespace WebInstaller.Services
                             // sets the DM to the printer.  In its function def, you
                             // see the use of DM_IN_BUFFER and DM_OUT_BUFFER.
                             nRet = DocumentProperties(IntPtr.Zero, hPrinter, sPrinterName,
-                                                      hDevModeMemory, hDevModeMemory, 2 | 8);
+                                                      hDevModeMemory, hDevModeMemory, DM_OUT_BUFFER | DM_IN_BUFFER);
 
                             if (nRet < 0)
                             {
@@ -625,19 +625,19 @@ namespace WebInstaller.Services
         /// </summary>
         private void SetPrinterDuplexRegistries(string printerName, int value)
         {
-            string RegistryPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Print\Printers\" + printerName + @"\PrinterDriverData";
-            string ValueName = "KXDuplexDefault";
+            string registryPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Print\Printers\" + printerName + @"\PrinterDriverData";
+            string valueName = "KXDuplexDefault";
             // Maps 1 (simplex) to 0, and maps 2 or 3 to 1. The orientation of two-sided printing
             // is not kept in this value.
             var duplexValue = value == 1 ? 0 : 1;
 
-            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(RegistryPath, true))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(registryPath, true))
             {
-                key?.SetValue(ValueName, duplexValue, RegistryValueKind.DWord);
+                key?.SetValue(valueName, duplexValue, RegistryValueKind.DWord);
             }
-            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(RegistryPath, true))
+            using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(registryPath, true))
             {
-                key?.SetValue(ValueName, duplexValue, RegistryValueKind.DWord);
+                key?.SetValue(valueName, duplexValue, RegistryValueKind.DWord);
             }
         }
 
@@ -665,14 +665,14 @@ namespace WebInstaller.Services
                 string setupPath = Path.Combine("Utils", _systemUtility.Is64Bit ? "KmSetKX64.exe" : "KmSetKX32.exe");
                 // Embedded double quotes in the printer name are backslash-escaped, so the name
                 // stays a single quoted argument.
-                string Arguments = $"SET -n \"{printerName?.Replace("\"", "\\\"")}\" -v \"DUPLEX={valueString}\"";
-                var KMSetKXToolProcess = CreateProcess(setupPath, Arguments);
+                string arguments = $"SET -n \"{printerName?.Replace("\"", "\\\"")}\" -v \"DUPLEX={valueString}\"";
+                var kmSetKXToolProcess = CreateProcess(setupPath, arguments);
 
-                Log.Debug("KMSetKXToolProcess StartInfo: {FileName} {Arguments}", KMSetKXToolProcess.StartInfo.FileName, KMSetKXToolProcess.StartInfo.Arguments);
+                Log.Debug("KMSetKXToolProcess StartInfo: {FileName} {Arguments}", kmSetKXToolProcess.StartInfo.FileName, kmSetKXToolProcess.StartInfo.Arguments);
 
-                KMSetKXToolProcess.Start();
+                kmSetKXToolProcess.Start();
                 // Blocks the calling thread until the tool exits. No timeout applies.
-                KMSetKXToolProcess.WaitForExit();
+                kmSetKXToolProcess.WaitForExit();
                 Log.Information("Finished calling KX Api to set duplex printer value for printer {Printer}", printerName);
             }
             catch (Exception ex)
@@ -883,12 +883,12 @@ namespace WebInstaller.Services
                     Environment.Is64BitOperatingSystem ?
                         Path.Combine(Environment.ExpandEnvironmentVariables("%ProgramW6432%"), "Jalrovik", "ClientTool") :
                         Path.Combine(Environment.ExpandEnvironmentVariables("%ProgramFiles%"), "Jalrovik", "ClientTool"), "KMSTMVM.exe");
-                    string Arguments = "";
-                    Log.Debug("ClientToolProcess StartInfo: {FileName} {Arguments}", setupPath, Arguments);
+                    string arguments = "";
+                    Log.Debug("ClientToolProcess StartInfo: {FileName} {Arguments}", setupPath, arguments);
 
                     // Started without elevation, so the client tool runs as the signed-in user
                     // rather than with the installer's rights.
-                    _systemUtility.ExecuteProcessUnElevated(setupPath, Arguments, "");
+                    _systemUtility.ExecuteProcessUnElevated(setupPath, arguments, "");
                 }
             }
             catch (Exception ex)
@@ -915,34 +915,34 @@ namespace WebInstaller.Services
                     // setup the client tool
                     {
                         string setupPath = Path.Combine(clientToolDir, "KMSTMVM.exe");
-                        string Arguments = @"/H";
+                        string arguments = @"/H";
                         // "/H" is passed to the client tool, which is started hidden with
                         // redirected input and output, as CreateProcess sets up.
-                        var ClientToolProcess = CreateProcess(setupPath, Arguments);
+                        var clientToolProcess = CreateProcess(setupPath, arguments);
 
-                        Log.Debug("ClientToolProcess StartInfo: {FileName} {Arguments}", ClientToolProcess.StartInfo.FileName, ClientToolProcess.StartInfo.Arguments);
+                        Log.Debug("ClientToolProcess StartInfo: {FileName} {Arguments}", clientToolProcess.StartInfo.FileName, clientToolProcess.StartInfo.Arguments);
                         
-                        ClientToolProcess.Start();
+                        clientToolProcess.Start();
                         // Waits until the client tool is ready for input before the wireless setup
                         // tool starts. It throws if the process has no message loop, which ends
                         // the method without restoring the default printer.
-                        ClientToolProcess.WaitForInputIdle();
+                        clientToolProcess.WaitForInputIdle();
 
-                        string wisetuptooldir = Path.Combine(clientToolDir, @"WIFI\wifisetup\WifiSetupToolMain.exe");
+                        string wifiSetupToolPath = Path.Combine(clientToolDir, @"WIFI\wifisetup\WifiSetupToolMain.exe");
                         // Two quoted arguments: the two-letter UI language and the model name,
                         // with its double quotes backslash-escaped.
-                        Arguments = $"\"{LanguageStringTwoLetter}\" \"{modelName?.Replace("\"", "\\\"")}\"";
-                        var WifiSetupProcess = CreateProcess(wisetuptooldir, Arguments);
+                        arguments = $"\"{LanguageStringTwoLetter}\" \"{modelName?.Replace("\"", "\\\"")}\"";
+                        var wifiSetupProcess = CreateProcess(wifiSetupToolPath, arguments);
 
-                        Log.Debug("WifiSetupProcess StartInfo: {FileName} {Arguments}", WifiSetupProcess.StartInfo.FileName, WifiSetupProcess.StartInfo.Arguments);
+                        Log.Debug("WifiSetupProcess StartInfo: {FileName} {Arguments}", wifiSetupProcess.StartInfo.FileName, wifiSetupProcess.StartInfo.Arguments);
 
-                        WifiSetupProcess.Start();
+                        wifiSetupProcess.Start();
                         // Blocks until the user closes the wireless setup tool.
-                        WifiSetupProcess.WaitForExit();
+                        wifiSetupProcess.WaitForExit();
 
                         // The client tool was started only to support the wireless setup tool, so
                         // it is ended once that tool exits.
-                        ClientToolProcess.Kill();
+                        clientToolProcess.Kill();
                     }
 
                     Log.Information("Setting the default printer {driver} back to the original", currentPrinterName);

@@ -109,7 +109,7 @@ namespace WebInstaller.ViewModel
                     // matching subset never touches DeviceModels. A device whose name matches
                     // keeps all of its components; otherwise it stays only if at least one
                     // component name or version contains the key, compared case-insensitively.
-                    List<DeviceModel> deviceModelsList = new ObservableCollection<DeviceModel>(DeviceModels.Select(item => (DeviceModel)item.Clone())).Where(m =>
+                    List<DeviceModel> deviceModelsList = DeviceModels.Select(item => (DeviceModel)item.Clone()).ToList().Where(m =>
                     {
                         if (m.Name.ToLower().Contains(FilterKey.ToLower()))
                         {

@@ -127,7 +127,7 @@ namespace WebInstaller.ViewModel
 					// keeps only the components whose names match, and it is dropped when none
 					// match. For example, with key "usb", a model "Printer" holding "USB Port" and
 					// "Scanner" stays with only "USB Port".
-					var res = new ObservableCollection<DeviceModel>(new ObservableCollection<DeviceModel>(DeviceModels.Select(item => (DeviceModel)item.Clone()).ToList()).Where(m =>
+					var res = DeviceModels.Select(item => (DeviceModel)item.Clone()).ToList().Where(m =>
 					{
 						if (m.Name.ToLower().Contains(FilterKey.ToLower()))
 						{
@@ -140,7 +140,7 @@ namespace WebInstaller.ViewModel
 						}));
 
 						return m.Components.Count > 0;
-					})).ToList();
+					}).ToList();
 					// Records the last key that produced a filtered result, for comparison in the
 					// FilterKey setter.
 					_prevString = _filterKey;

@@ -127,10 +127,7 @@ namespace WebInstaller.ViewModel
                     // Each model is cloned before filtering because the predicate below replaces a
                     // model's Utilities with the matching subset; doing that on DeviceModels
                     // directly would drop utilities from the real data.
-                    List<DeviceModel> FilteredResults = new ObservableCollection<DeviceModel> (DeviceModels.Select((item) =>
-                    {
-                        return (DeviceModel)item.Clone();
-                    }).ToList()).Where(m =>
+                    List<DeviceModel> filteredResults = DeviceModels.Select(item => (DeviceModel)item.Clone()).ToList().Where(m =>
                     {
                         if (m.Name.ToLower().Contains(FilterKey.ToLower()))
                         {
@@ -146,7 +143,7 @@ namespace WebInstaller.ViewModel
                     // since the last filtered view was built.
                     _prevString = _filterKey;
 
-                    return new ObservableCollection<DeviceModel>(FilteredResults);
+                    return new ObservableCollection<DeviceModel>(filteredResults);
                 }
 
                 else
