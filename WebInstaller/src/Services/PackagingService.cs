@@ -342,7 +342,7 @@ namespace WebInstaller.Services
                 {
                     string url = item.Component.PnfUrl;
 
-                    string deviceImage = await _apiService.SaveComponentPNF(url);
+                    string componentPnf = await _apiService.SaveComponentPNF(url);
 
                     string filename = Path.Combine(packagePath, "PNF", item.Component.DeviceModel.CleanName, item.Component.Name + ".zip");
                     Directory.CreateDirectory(Path.GetDirectoryName(filename));
@@ -350,7 +350,7 @@ namespace WebInstaller.Services
                     {
                         File.Delete(filename);
                     }
-                    File.Move(deviceImage, filename);
+                    File.Move(componentPnf, filename);
                     item.Component.PnfUrl = Path.Combine("PNF", item.Component.DeviceModel.CleanName, item.Component.Name + ".zip");
                 }
                 Log.Information("Finished saving component PNFs to {PackagePath}", packagePath);
@@ -539,8 +539,7 @@ namespace WebInstaller.Services
                 File.Copy(Path.Combine(toCopy, "Utils", "WebInstaller.nuspec.txt"), realNuspec, true);
 
                 var entryVersion = Assembly.GetEntryAssembly().GetName().Version;
-                var configuration = "Release - ";
-                configuration += "ProductionMarket";
+                var configuration = "Release - ProductionMarket";
 
                 Process process = new Process();
 
@@ -585,7 +584,7 @@ namespace WebInstaller.Services
                 string toCopy = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 var entryVersion = Assembly.GetEntryAssembly().GetName().Version;
-                string nuspecPath = Path.Combine(packagePath, "WebInstaller." + entryVersion.ToString(3) + ".nupkg");
+                string nupkgPath = Path.Combine(packagePath, "WebInstaller." + entryVersion.ToString(3) + ".nupkg");
                 string setupPath = Path.Combine(packagePath, "Releases");
 
                 // The icon and splash paths are relative and resolve against WorkingDirectory,
@@ -619,7 +618,7 @@ namespace WebInstaller.Services
 
                 var tempNupkgFile = Path.Combine(tempNupkgPath, "WebInstaller." + entryVersion.ToString(3) + ".nupkg");
                 //Copy the .nupkg to our Nuget temp Path, so that the squirrel can use it for the local .nupkg later on
-                File.Copy(nuspecPath, tempNupkgFile, true);
+                File.Copy(nupkgPath, tempNupkgFile, true);
 
                 Process process = new Process();
 

@@ -86,8 +86,8 @@ namespace WebInstaller.Services
 
                 // A missing key returns null here, so a PNF without an Attribute is treated as
                 // incompatible.
-                string attribute_info = data[INFORMATION_IDENTIFIER][ATTRIBUTE_IDENTIFIER];
-                if (attribute_info == null || attribute_info.StartsWith("HIDE"))
+                string attributeInfo = data[INFORMATION_IDENTIFIER][ATTRIBUTE_IDENTIFIER];
+                if (attributeInfo == null || attributeInfo.StartsWith("HIDE"))
                     return false;
 
                 var handler = data[INFORMATION_IDENTIFIER][HANDLER_IDENTIFIER];
@@ -111,7 +111,7 @@ namespace WebInstaller.Services
         /// Builds an APP component from a PNF, or returns null if parsing or a required key fails.
         /// Callers must handle null.
         /// </summary>
-        private  Component GetComponentFromPNF(string location)
+        private Component GetComponentFromPNF(string location)
         {
             Log.Information("Creating component from {PnfLocation}", location);
             try
@@ -347,10 +347,10 @@ namespace WebInstaller.Services
                 var result = _installationService.GetInstalledApps().Any(c => c.Name.Equals(component.Name)) ?
                     UninstallationStatus.FAILED : UninstallationStatus.UNINSTALLED;
                 var isTwainOrNetPrint = (component.Name.Contains("TWAIN Driver") || component.Name.Contains("Net Direct Print"));
-                var failedWithoutQuietCommand = (result == UninstallationStatus.FAILED 
+                var failedWithQuietCommand = (result == UninstallationStatus.FAILED 
                                                 && isTwainOrNetPrint
                                                 && component.RemoveCmd != "");
-                if (failedWithoutQuietCommand)
+                if (failedWithQuietCommand)
                 {
                     component.RemoveCmd = "";
                     uninstallProcess.Dispose();
@@ -370,7 +370,7 @@ namespace WebInstaller.Services
                 if (string.IsNullOrEmpty(component.RegKeyName)) throw;
 
                 var regKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-                List < Microsoft.Win32.RegistryView > regViews = new List<Microsoft.Win32.RegistryView>();
+                List<Microsoft.Win32.RegistryView> regViews = new List<Microsoft.Win32.RegistryView>();
                 regViews.Add(Microsoft.Win32.RegistryView.Registry32);
                 regViews.Add(Microsoft.Win32.RegistryView.Registry64);
                 foreach(var regView in regViews)
@@ -387,14 +387,9 @@ namespace WebInstaller.Services
                         {
 
                         }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
                     }
                 }
 
-                var task = new TaskCompletionSource<UninstallationStatus>();
                 return _installationService.GetInstalledApps().Any(c => c.Name.Equals(component.Name)) ?
                     UninstallationStatus.FAILED : UninstallationStatus.UNINSTALLED;
             } catch (Exception ex)
@@ -411,7 +406,6 @@ namespace WebInstaller.Services
         /// </summary>
         protected Task<UninstallationStatus> UninstallAppViaKmInst(Component component)
         {
-            var scanner = component.DeviceModel;
             Log.Information("Uninstalling {ComponentName} via UninstallAppViaKmInst", component.Name);
 
             KmInstWrapper.KmInstFunctions kminst = new KmInstWrapper.KmInstFunctions(UninstallerLocation, "KmInst");
@@ -554,11 +548,11 @@ namespace WebInstaller.Services
         /// </summary>
         protected void ClearIconCache()
         {
-            const string ie4uinitTaToKillPath = @"ie4uinit.exe";
+            const string ie4uinitFileName = @"ie4uinit.exe";
             var ie4uinitPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                "Sysnative", ie4uinitTaToKillPath);
+                "Sysnative", ie4uinitFileName);
             if (!File.Exists(ie4uinitPath)) ie4uinitPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-                "System32", ie4uinitTaToKillPath);
+                "System32", ie4uinitFileName);
 
             Process clearIconCache = CreateProcess(ie4uinitPath, "-show");
             clearIconCache.Start();

@@ -56,9 +56,9 @@ namespace WebInstaller.Services
             {
                 try
                 {
-                    IEnumerable<Model.Utility> JSON = await _apiService.GetDeviceUtilities(model.Series.Name, model.Name);
+                    IEnumerable<Model.Utility> utilities = await _apiService.GetDeviceUtilities(model.Series.Name, model.Name);
 
-                    foreach (Model.Utility device in JSON)
+                    foreach (Model.Utility utility in utilities)
                     {
                         if (ct.IsCancellationRequested)
                         {
@@ -66,13 +66,13 @@ namespace WebInstaller.Services
                         }
 
 
-                        if (IsARMSupported(device))
+                        if (IsARMSupported(utility))
                         {
-                           string name = device.Name;
-                           device.Name = GetName(name);
-                           device.Description = GetDescription(name);
-                           device.DeviceModel = model;
-                           await y.ReturnAsync(device).ConfigureAwait(false);
+                           string name = utility.Name;
+                           utility.Name = GetName(name);
+                           utility.Description = GetDescription(name);
+                           utility.DeviceModel = model;
+                           await y.ReturnAsync(utility).ConfigureAwait(false);
                         }
                     }
                 }
@@ -146,19 +146,19 @@ namespace WebInstaller.Services
         private string GetName(string name)
         {
             CultureInfo ci = CultureInfo.GetCultureInfo("en-GB");  // "en-GB" is english
-            string dic = name.ToUpper(ci);
-            dic = dic.Replace(" ", string.Empty);
-            dic = "UTILITY_" + dic + "_NAME";
-            return Resource.ResourceManager.GetString(dic) ?? name;
+            string resourceKey = name.ToUpper(ci);
+            resourceKey = resourceKey.Replace(" ", string.Empty);
+            resourceKey = "UTILITY_" + resourceKey + "_NAME";
+            return Resource.ResourceManager.GetString(resourceKey) ?? name;
         }
 
         private string GetDescription(string desc)
         {
             CultureInfo ci = CultureInfo.GetCultureInfo("en-GB");  // "en-GB" is english
-            string dic = desc.ToUpper(ci);
-            dic = dic.Replace(" ", string.Empty);
-            dic = "UTILITY_" + dic + "_DESC";
-            return Resource.ResourceManager.GetString(dic) ?? desc;
+            string resourceKey = desc.ToUpper(ci);
+            resourceKey = resourceKey.Replace(" ", string.Empty);
+            resourceKey = "UTILITY_" + resourceKey + "_DESC";
+            return Resource.ResourceManager.GetString(resourceKey) ?? desc;
         }
 
         private async Task<string> DownloadPackage(UtilityPreparationItem item)
