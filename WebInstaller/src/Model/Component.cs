@@ -43,7 +43,7 @@ namespace WebInstaller.Model
         private bool _isEnabled = true;
 
         public const string IsCheckablePropertyName = "IsCheckable";
-        public const string isUpgradeablePropertyName = "isUpgradeable";
+        public const string IsUpgradeablePropertyName = "IsUpgradeable";
 
         public const string IsStatusTextShownPropertyName = "IsStatusTextShown";
         public const string StatusTextPropertyName = "StatusText";
@@ -87,7 +87,7 @@ namespace WebInstaller.Model
         /// Set only by SetPackageModeMessage. While true, IsCheckable ignores installation and
         /// prerequisite state, and IsStatusTextShown is false.
         /// </summary>
-        private bool _isPackageMode { get; set; }
+        private bool _isPackageMode;
 
         public string NameWithLocation
         {

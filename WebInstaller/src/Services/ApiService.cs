@@ -126,9 +126,9 @@ namespace WebInstaller.Services
             var uri = new Uri(BaseUrl + "/api/models/name/" + modelName);
             var response = await GetClient().DownloadStringTaskAsync(uri);
             var device = JsonConvert.DeserializeObject<ApiModelDevice>(response);
-            foreach (var component in device.Series.Utilities)
+            foreach (var utility in device.Series.Utilities)
             {
-                component.Series = device.Series;
+                utility.Series = device.Series;
             }
             return device.Series.Utilities;
         }

@@ -30,7 +30,7 @@ namespace WebInstaller.Services
         #endregion
 
         #region Properties
-        IEnumerable<Component> _installedList { get; set; }
+        private IEnumerable<Component> _installedList;
         #endregion
 
         #region Constructor
@@ -412,8 +412,7 @@ namespace WebInstaller.Services
             {
                 "Wi-Fi Setup Tool"
             });
-            List<string> prerequisites = new List<string>();
-            if (mapping.TryGetValue(component.Name, out prerequisites))
+            if (mapping.TryGetValue(component.Name, out List<string> prerequisites))
             {
                 return prerequisites;
             }

@@ -383,11 +383,11 @@ namespace WebInstaller.Services
 							{
 								string[] excludedSeries = excludedModels.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 								bool excluded = false;
-								foreach (string excludedSery in excludedSeries)
+								foreach (string excludedEntry in excludedSeries)
 								{
 									// Prefix match, so an excluded entry "AB" also removes series
 									// "ABC".
-									if (seriesName.StartsWith(excludedSery))
+									if (seriesName.StartsWith(excludedEntry))
 									{
 										excluded = true;
 									}
@@ -516,9 +516,9 @@ namespace WebInstaller.Services
 							{
 								string[] excludedSeries = excludedModels.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 								bool excluded = false;
-								foreach (string excludedSery in excludedSeries)
+								foreach (string excludedEntry in excludedSeries)
 								{
-									if (seriesName.StartsWith(excludedSery))
+									if (seriesName.StartsWith(excludedEntry))
 									{
 										excluded = true;
 									}
@@ -570,26 +570,24 @@ namespace WebInstaller.Services
 		// saves package to local temp folder and returns the saved location
 		public async Task<string> SaveDeviceImage(string url)
 		{
+			var client = GetClient();
+			string location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", $"{Guid.NewGuid()}.png");
+			Directory.CreateDirectory(Path.GetDirectoryName(location));
+			try
 			{
-				var client = GetClient();
-				string location = Path.Combine(Path.GetTempPath(), "Jalrovik", "InstallerPackages", $"{Guid.NewGuid()}.png");
-				Directory.CreateDirectory(Path.GetDirectoryName(location));
-				try
-				{
-					await client.DownloadFileTaskAsync(new Uri(url), location);
-				}
-				catch (WebException ex)
-				{
-					// Errors other than 407 are swallowed and the path is still returned, though
-					// the file may not exist.
-					if (ex.Message.Contains("(407)") && !_isProxyPromptCancelled)
-					{
-						await RetryForProxy();
-						return await SaveDeviceImage(url);
-					}
-				}
-				return location;
+				await client.DownloadFileTaskAsync(new Uri(url), location);
 			}
+			catch (WebException ex)
+			{
+				// Errors other than 407 are swallowed and the path is still returned, though
+				// the file may not exist.
+				if (ex.Message.Contains("(407)") && !_isProxyPromptCancelled)
+				{
+					await RetryForProxy();
+					return await SaveDeviceImage(url);
+				}
+			}
+			return location;
 		}
 
 		public async Task<string> GetComponentPNF(string pnfUrl, string modelName)

@@ -305,9 +305,9 @@ namespace WebInstaller.Services
         /// </summary>
         private bool IsModelInPredefinedList(string modelName)
         {
-            var devices = File.ReadAllText(@"Predefined\models.json");
-            var obj = JObject.Parse(devices);
-            var models = obj.SelectToken("models");
+            var modelsJson = File.ReadAllText(@"Predefined\models.json");
+            var parsed = JObject.Parse(modelsJson);
+            var models = parsed.SelectToken("models");
             modelName = modelName.ToLower();
 
             return models.Any(m => m.Value<string>().ToLower().Equals(modelName));

@@ -177,8 +177,7 @@ namespace WebInstaller.Services
                        yield.Break();
                    }
 
-                   var taskSendAsync = GetModelNameAsync(ipAddress, millisecondsTimeout);
-                   tasks.Add(taskSendAsync);
+                   tasks.Add(GetModelNameAsync(ipAddress, millisecondsTimeout));
                }
 
                // Loop until all tasks are done.

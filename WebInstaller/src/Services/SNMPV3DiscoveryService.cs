@@ -230,7 +230,7 @@ namespace WebInstaller.Services
                             var report = (ReportMessage)message;
                             IList<Variable> variables = new List<Variable>
                             {
-                                new Variable(new ObjectIdentifier(new uint[] { 1, 3, 6, 1, 4, 1, 1347, 43, 5, 1, 1, 1, 1 }))
+                                new Variable(new ObjectIdentifier(OID_MODELNAME))
                             };
                             IAuthenticationProvider authentication = DefaultAuthenticationProvider.Instance;
                             IPrivacyProvider privacy = new DefaultPrivacyProvider(authentication);

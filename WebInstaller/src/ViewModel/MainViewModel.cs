@@ -31,12 +31,8 @@ namespace WebInstaller.ViewModel
         public const string SelectedPagePropertyName = "SelectedPage";
         private int _selectedPage;
 
-        /// <summary>
-        /// The property name constant must match the FlowD property for Set to raise the correct
-        /// notification.
-        /// </summary>
-        public const string FlowDirectionPropertyName = "FlowD";
-        public FlowDirection _flowD;
+        public const string FlowDirectionPropertyName = "FlowDirection";
+        private FlowDirection _flowDirection;
 
         private RelayCommand<CancelEventArgs> _closingCommand;
         private RelayCommand _showLogsCommand;
@@ -47,10 +43,10 @@ namespace WebInstaller.ViewModel
             set { Set(SelectedPagePropertyName, ref _selectedPage, value); }
         }
 
-        public FlowDirection FlowD
+        public FlowDirection FlowDirection
         {
-            get { return _flowD; }
-            set { Set(FlowDirectionPropertyName, ref _flowD, value); }
+            get { return _flowDirection; }
+            set { Set(FlowDirectionPropertyName, ref _flowDirection, value); }
         }
 
         public ISnackbarMessageQueue MessageQueue { get; set; } = new SnackbarMessageQueue();
@@ -126,8 +122,8 @@ namespace WebInstaller.ViewModel
         {
             // Only the exact string "rtl" selects right-to-left; any other value falls back to
             // left-to-right.
-            if(message.Message == "rtl") { FlowD = FlowDirection.RightToLeft; }
-            else { FlowD = FlowDirection.LeftToRight; }
+            if(message.Message == "rtl") { FlowDirection = FlowDirection.RightToLeft; }
+            else { FlowDirection = FlowDirection.LeftToRight; }
         }
 
         private void UnregisterReceivers()
