@@ -385,7 +385,7 @@ namespace WebInstaller.ViewModel
         {
             // This is a toggle. Turning filtering off also clears a non-empty key, and that
             // re-enters the FilterKey setter.
-            IsFiltering = IsFiltering ? false : true;
+            IsFiltering = !IsFiltering;
 
             if(!IsFiltering)
             {
@@ -624,7 +624,7 @@ namespace WebInstaller.ViewModel
 
             if (component.Type == ComponentType.UTIL)
             {
-                List<Component> othersDevicesWithUtilitiy = new List<Component>();
+                List<Component> otherDevicesWithUtility = new List<Component>();
                 foreach (DeviceModel d in DeviceModels)
                 {
                     if (!d.Equals(component.DeviceModel))
@@ -634,7 +634,7 @@ namespace WebInstaller.ViewModel
                             if (c.Name.Equals(component.Name))
                             {
 
-                                othersDevicesWithUtilitiy.Add(c);
+                                otherDevicesWithUtility.Add(c);
                             }
                         }
                     }
@@ -642,7 +642,7 @@ namespace WebInstaller.ViewModel
 
                 // If the utility is already selected on another device, that choice wins.
                 // Otherwise a recommended utility is taken here and disabled on the other devices.
-                if (othersDevicesWithUtilitiy.Any(c => c.IsSelected))
+                if (otherDevicesWithUtility.Any(c => c.IsSelected))
                 {
                     component.IsEnabled = false;
                     component.SetIsSelectedWithoutToggle(false);
@@ -653,7 +653,7 @@ namespace WebInstaller.ViewModel
                 else if (component.IsRecommended)
                 {
                     // Disable the same utility on the other devices and select this one
-                    othersDevicesWithUtilitiy.ForEach(c =>
+                    otherDevicesWithUtility.ForEach(c =>
                     {
                         c.IsEnabled = false;
                     });

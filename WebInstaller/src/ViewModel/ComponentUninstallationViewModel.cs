@@ -210,7 +210,7 @@ namespace WebInstaller.ViewModel
 		/// <summary>
 		/// Method to invoke when the RetrieveUninstallItems command is executed.
 		/// </summary>
-		public async void ExecuteRetrieveUninstallItems(ObservableCollection<Component> uninstallitems)
+		public async void ExecuteRetrieveUninstallItems(ObservableCollection<Component> uninstallItems)
 		{
 			// This run's own source, so a run left running after a cancel never reads a newer
 			// run's source.

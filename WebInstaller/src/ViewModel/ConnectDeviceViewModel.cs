@@ -85,16 +85,16 @@ namespace WebInstaller.ViewModel
                 // With no device selected there is nothing to set up.
                 if (GetSelectedComponent() == null) return;
 
-                var wifisetupToolPath = "";
+                var wifiSetupToolPath = "";
                 // A 32-bit process sees the x86 folder through %PROGRAMFILES%, so 64-bit systems
                 // use %ProgramW6432% to reach the native Program Files.
                 if (_systemUtility.Is64Bit)
                 {
-                    wifisetupToolPath = Path.Combine(Environment.ExpandEnvironmentVariables("%ProgramW6432%"), @"Jalrovik", @"wifisetup", "WifiSetupToolMain.exe");
+                    wifiSetupToolPath = Path.Combine(Environment.ExpandEnvironmentVariables("%ProgramW6432%"), @"Jalrovik", @"wifisetup", "WifiSetupToolMain.exe");
                 }
                 else
                 {
-                    wifisetupToolPath = Path.Combine(Environment.ExpandEnvironmentVariables("%PROGRAMFILES%"), @"Jalrovik", @"wifisetup", "WifiSetupToolMain.exe");
+                    wifiSetupToolPath = Path.Combine(Environment.ExpandEnvironmentVariables("%PROGRAMFILES%"), @"Jalrovik", @"wifisetup", "WifiSetupToolMain.exe");
                 }
 
                 // The tool takes language, model, driver and address in this order.
@@ -107,7 +107,7 @@ namespace WebInstaller.ViewModel
                 {
                     StartInfo =
                     {
-                        FileName = wifisetupToolPath,
+                        FileName = wifiSetupToolPath,
                         Arguments = arguments
                     }
                 };

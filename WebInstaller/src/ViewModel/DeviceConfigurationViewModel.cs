@@ -214,7 +214,7 @@ namespace WebInstaller.ViewModel
                     // before the next call.
                     foreach (var driver in PrinterDrivers)
                     {
-                        string retVal = "";
+                        string errorMessage = "";
 
                         if (driver.IsForTestPrint)
                         {
@@ -234,9 +234,9 @@ namespace WebInstaller.ViewModel
                         {
                             // Duplex is passed as 2 when enabled and 1 when disabled. It is
                             // written both per printer and globally, so both carry the same value.
-                            int isDuplex = driver.IsDuplexEnabled ? 2 : 1;
-                            _printerService.SetPrinterDuplex(driver.FullModelName, isDuplex, out retVal);
-                            _printerService.SetPrinterDuplexGlobal(driver.FullModelName, isDuplex, out retVal);
+                            int duplexSetting = driver.IsDuplexEnabled ? 2 : 1;
+                            _printerService.SetPrinterDuplex(driver.FullModelName, duplexSetting, out errorMessage);
+                            _printerService.SetPrinterDuplexGlobal(driver.FullModelName, duplexSetting, out errorMessage);
 
                             await Task.Delay(100);
                         }
@@ -245,7 +245,7 @@ namespace WebInstaller.ViewModel
                         // only switched on, never off, from here.
                         if (driver.Name.Contains("KX") || driver.Name.Contains("GX"))
                         {
-                            _printerService.SetStatusMonitor(driver.FullModelName, 1, out retVal);
+                            _printerService.SetStatusMonitor(driver.FullModelName, 1, out errorMessage);
 
                             await Task.Delay(100);
                         }

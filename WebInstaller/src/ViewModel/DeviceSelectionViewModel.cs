@@ -335,7 +335,7 @@ namespace WebInstaller.ViewModel
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             DiscoveredModels.Add(device);
-                            RaisePropertyChanged("FilteredDeviceModels");
+                            RaisePropertyChanged(FilteredDeviceModelsPropertyName);
                         });
                     }
                 }
@@ -350,7 +350,7 @@ namespace WebInstaller.ViewModel
                             if (!DiscoveredModels.Contains(deviceModel))
                                 DiscoveredModels.Add(deviceModel);
 
-                            RaisePropertyChanged("FilteredDeviceModels");
+                            RaisePropertyChanged(FilteredDeviceModelsPropertyName);
                         });
                     }).ConfigureAwait(false);
 

@@ -25,7 +25,7 @@ namespace WebInstaller.ViewModel
 
         public const string IsWindowEnabledPropertyName = "IsWindowEnabled";
 
-        public bool _isWindowEnabled;
+        private bool _isWindowEnabled;
 
         public bool IsWindowEnabled
         {
@@ -124,7 +124,7 @@ namespace WebInstaller.ViewModel
                     async () =>
                     {                       
                         // Shown in the "MainDialog" host. The dialog's result is not used.
-                        var result = await DialogHost.Show(new SettingsDialog() { DataContext = new SettingsDialogViewModel() }, "MainDialog");
+                        await DialogHost.Show(new SettingsDialog() { DataContext = new SettingsDialogViewModel() }, "MainDialog");
                     }));
             }
         }

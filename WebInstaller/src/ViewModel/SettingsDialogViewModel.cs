@@ -40,7 +40,7 @@ namespace WebInstaller.ViewModel
 
             var settings = Properties.Settings.Default;
             
-            SelectedLanguage = getLanguage();
+            SelectedLanguage = GetLanguage();
             // An empty or null stored location falls back to a folder under the user's temp path.
             PackageLocation = String.IsNullOrEmpty(settings.PackageLocation)
                 ? Path.Combine(Path.GetTempPath(), "Jalrovik", "Packages")
@@ -55,20 +55,20 @@ namespace WebInstaller.ViewModel
             // The folder chooser is hidden when predefined settings are in use.
             PackLocVisibility = !Properties.Settings.Default.UsePredefined;
 
-            if (WebInstaller.Properties.Settings.Default.Language == "ar")
+            if (Properties.Settings.Default.Language == "ar")
                 HorizontalAlignChecker = System.Windows.HorizontalAlignment.Right;
             else
                 HorizontalAlignChecker = System.Windows.HorizontalAlignment.Left;
 
         }
 
-        private CultureInfo _currentCulture { get; set; }
+        private CultureInfo _currentCulture;
 
         /// <summary>
         /// Maps the OS culture to a key of Languages. Only the dictionary keys are tested; its
         /// values are never read.
         /// </summary>
-        public string getLanguage()
+        public string GetLanguage()
         {
             _currentCulture = CultureInfo.CurrentCulture;
 
@@ -145,41 +145,41 @@ namespace WebInstaller.ViewModel
 
         public SNMPSettingsViewModel SNMPSettingsVM { get; set; }
 
-        public List<System.Collections.Generic.KeyValuePair<string, string>> Languages
+        public List<KeyValuePair<string, string>> Languages
         {
             get
             {
                 // The keys must match the culture names accepted by SetCultureCommand and the
-                // values returned by getLanguage.
-                return new List<System.Collections.Generic.KeyValuePair<string, string>>()
+                // values returned by GetLanguage.
+                return new List<KeyValuePair<string, string>>()
                 {
-                    new System.Collections.Generic.KeyValuePair<string, string>("ar", "اللغة العربية"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("ca", "Català"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("zh-Hans", "简体中文"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("zh-Hant", "繁體中文"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("cs", "Česky"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("da", "Dansk"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("nl", "Nederlands"),
+                    new KeyValuePair<string, string>("ar", "اللغة العربية"),
+                    new KeyValuePair<string, string>("ca", "Català"),
+                    new KeyValuePair<string, string>("zh-Hans", "简体中文"),
+                    new KeyValuePair<string, string>("zh-Hant", "繁體中文"),
+                    new KeyValuePair<string, string>("cs", "Česky"),
+                    new KeyValuePair<string, string>("da", "Dansk"),
+                    new KeyValuePair<string, string>("nl", "Nederlands"),
 
-                    new System.Collections.Generic.KeyValuePair<string, string>("en", "English"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("fi", "Suomi"),
+                    new KeyValuePair<string, string>("en", "English"),
+                    new KeyValuePair<string, string>("fi", "Suomi"),
 
-                    new System.Collections.Generic.KeyValuePair<string, string>("fr", "Français"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("de", "Deutsch"),
-                new System.Collections.Generic.KeyValuePair<string, string>("el", "Ελληνικά"),
-                new System.Collections.Generic.KeyValuePair<string, string>("hu", "Magyar"),
-                new System.Collections.Generic.KeyValuePair<string, string>("it", "Italiano"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("ja", "日本語"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("ko", "한국어"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("nb", "Norsk"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("pl", "Polski"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("pt", "Português (Brasil)"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("pt-PT", "Português (Portugal)"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("ro", "Română"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("ru", "Pусский"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("es", "Español"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("sv", "Svenska"),
-                    new System.Collections.Generic.KeyValuePair<string, string>("tr", "Türkçe")
+                    new KeyValuePair<string, string>("fr", "Français"),
+                    new KeyValuePair<string, string>("de", "Deutsch"),
+                new KeyValuePair<string, string>("el", "Ελληνικά"),
+                new KeyValuePair<string, string>("hu", "Magyar"),
+                new KeyValuePair<string, string>("it", "Italiano"),
+                    new KeyValuePair<string, string>("ja", "日本語"),
+                    new KeyValuePair<string, string>("ko", "한국어"),
+                    new KeyValuePair<string, string>("nb", "Norsk"),
+                    new KeyValuePair<string, string>("pl", "Polski"),
+                    new KeyValuePair<string, string>("pt", "Português (Brasil)"),
+                    new KeyValuePair<string, string>("pt-PT", "Português (Portugal)"),
+                    new KeyValuePair<string, string>("ro", "Română"),
+                    new KeyValuePair<string, string>("ru", "Pусский"),
+                    new KeyValuePair<string, string>("es", "Español"),
+                    new KeyValuePair<string, string>("sv", "Svenska"),
+                    new KeyValuePair<string, string>("tr", "Türkçe")
                 };
             }
         }
@@ -219,14 +219,14 @@ namespace WebInstaller.ViewModel
                 // SNMP settings live only in this shared reference. They are not written to
                 // Properties.Settings.
                 Globals.SNMPSettingsVM = SNMPSettingsVM;
-                string lastSelectedLanguage = WebInstaller.Properties.Settings.Default.Language;
+                string lastSelectedLanguage = Properties.Settings.Default.Language;
 
-                WebInstaller.Properties.Settings.Default.PackageLocation = PackageLocation;
-                WebInstaller.Properties.Settings.Default.Language = SelectedLanguage;
+                Properties.Settings.Default.PackageLocation = PackageLocation;
+                Properties.Settings.Default.Language = SelectedLanguage;
 
                 // Settings are saved before the culture change, so the package folder is stored
                 // even if changing the language throws.
-                WebInstaller.Properties.Settings.Default.Save();
+                Properties.Settings.Default.Save();
 
                 try
                 {
