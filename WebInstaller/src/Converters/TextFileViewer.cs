@@ -41,7 +41,7 @@ namespace WebInstaller.Converters
                             var finalDocument = PlainTextToRtf(content);
                             var result = FormatRTF(finalDocument);
 
-                            using (var resultStream = new MemoryStream(Encoding.UTF8.GetBytes((result))))
+                            using (var resultStream = new MemoryStream(Encoding.UTF8.GetBytes(result)))
                             {
                                 // Loading reads from the current position, so it is rewound to the
                                 // start first.
@@ -79,9 +79,7 @@ namespace WebInstaller.Converters
         public static string PlainTextToRtf(string plainText)
         {
             // GetRtfUnicodeEscapedString escapes the control characters along with non-ASCII ones.
-            var lines = plainText;
-
-            return @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}\f0\pard\qj" + GetRtfUnicodeEscapedString(lines).Replace(Environment.NewLine, " \\par ") + " }";
+            return @"{\rtf1\ansi{\fonttbl\f0\fswiss Arial;}\f0\pard\qj" + GetRtfUnicodeEscapedString(plainText).Replace(Environment.NewLine, " \\par ") + " }";
         }
 
         /// <summary>

@@ -99,7 +99,7 @@ namespace WebInstaller.Model
         {
             get
             {
-                return this._runCommand ?? (this._runCommand = new RelayCommand((() =>
+                return this._runCommand ?? (this._runCommand = new RelayCommand(() =>
                 {
                     // Only executables whose path contains "wifisetuptool" receive the UI
                     // culture's two-letter language code as a quoted argument.
@@ -109,7 +109,7 @@ namespace WebInstaller.Model
                     }
                     Process.Start(this.Utility.ExecutablePath);
                     return;
-                })));
+                }));
             }
         }
 

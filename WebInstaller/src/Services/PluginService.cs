@@ -19,20 +19,20 @@ namespace WebInstaller.Services
         {
             _printerService = printerService;
             _systemUtility = systemUtility;
-            string ewd = Path.GetDirectoryName(typeof(PluginService).Assembly.Location);
+            string executableDirectory = Path.GetDirectoryName(typeof(PluginService).Assembly.Location);
             // The 64-bit check comes first, so when both Is64Bit and IsArm are true the 64-bit
             // tool is chosen.
             if (_systemUtility.Is64Bit)
             {
-                PostInstCoreLocation = System.IO.Path.Combine(ewd, "Utils", "postinstcore64.exe");
+                PostInstCoreLocation = Path.Combine(executableDirectory, "Utils", "postinstcore64.exe");
             }
             else if (_systemUtility.IsArm)
             {
-                PostInstCoreLocation = System.IO.Path.Combine(ewd, "Utils", "postinstcorearm.exe");
+                PostInstCoreLocation = Path.Combine(executableDirectory, "Utils", "postinstcorearm.exe");
             }
             else
             {
-                PostInstCoreLocation = System.IO.Path.Combine(ewd, "Utils", "postinstcore32.exe");
+                PostInstCoreLocation = Path.Combine(executableDirectory, "Utils", "postinstcore32.exe");
             }
         }
         public bool Enable(string deviceName, string pluginLocation)

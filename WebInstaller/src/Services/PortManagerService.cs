@@ -168,7 +168,6 @@ namespace WebInstaller.Services
                 Marshal.FreeHGlobal(portsPointer);
                 return ports
                     .Select(port => new PortInfo { Name = port.pPortName, Description = port.pDescription })
-                    .ToList()
                     .OrderBy(k => k.Name)
                     .ToList();
             }

@@ -268,11 +268,10 @@ namespace WebInstaller.ViewModel
 
 
 
-            string lang = "English"; // default to English
             // Lookup is exact and case-sensitive, e.g. "pt" maps to Portuguese_B and "pt-PT" to
             // Portuguese_P. "en-US" falls back to English. TryGetValue sets lang to null on a
             // miss, so it must be reassigned.
-            if (!dictLanguages.TryGetValue(Properties.Settings.Default.Language, out lang))
+            if (!dictLanguages.TryGetValue(Properties.Settings.Default.Language, out string lang))
             {
                 lang = "English";
             }

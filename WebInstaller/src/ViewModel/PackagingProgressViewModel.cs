@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Linq;
@@ -32,7 +33,7 @@ namespace WebInstaller.ViewModel
         private HorizontalAlignment _horizontalAlignChecker;
         public ObservableCollection<PackagingItem> Items { get; set; } = new ObservableCollection<PackagingItem>();
         private RelayCommand _nextPageCommand;
-        private RelayCommand<System.Collections.Generic.IEnumerable<Component>> _packageCommand;
+        private RelayCommand<IEnumerable<Component>> _packageCommand;
         private RelayCommand _openFolderCommand;
         private string OutputFolder { get; set; }
 
@@ -91,11 +92,11 @@ namespace WebInstaller.ViewModel
             }
         }
 
-        public RelayCommand<System.Collections.Generic.IEnumerable<Component>> PackageCommand
+        public RelayCommand<IEnumerable<Component>> PackageCommand
         {
             get
             {
-                return _packageCommand ?? (_packageCommand = new RelayCommand<System.Collections.Generic.IEnumerable<Component>>(ExecutePackageCommand));
+                return _packageCommand ?? (_packageCommand = new RelayCommand<IEnumerable<Component>>(ExecutePackageCommand));
             }
         }
 
@@ -103,7 +104,7 @@ namespace WebInstaller.ViewModel
         /// Items is rebuilt before packaging so a repeated message replaces the previous list
         /// instead of appending to it.
         /// </summary>
-        private async void ExecutePackageCommand(System.Collections.Generic.IEnumerable<Component> components)
+        private async void ExecutePackageCommand(IEnumerable<Component> components)
         {
             try
             {

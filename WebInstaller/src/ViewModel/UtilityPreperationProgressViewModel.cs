@@ -63,10 +63,10 @@ namespace WebInstaller.ViewModel
         {
             // Only Arabic gets right alignment. Every other language setting, including an empty
             // one, aligns left.
-            if (WebInstaller.Properties.Settings.Default.Language == "ar")
-                HorizontalAlignChecker = System.Windows.HorizontalAlignment.Right;
+            if (Settings.Default.Language == "ar")
+                HorizontalAlignChecker = HorizontalAlignment.Right;
             else
-                HorizontalAlignChecker = System.Windows.HorizontalAlignment.Left;
+                HorizontalAlignChecker = HorizontalAlignment.Left;
         }
 
         public HorizontalAlignment HorizontalAlignChecker
